@@ -1,0 +1,10 @@
+namespace TwitchBotApp.Services;
+
+/// <summary>
+/// Interface colour theme.
+/// </summary>
+public enum AppTheme
+{
+    Light,
+    Dark
+}
