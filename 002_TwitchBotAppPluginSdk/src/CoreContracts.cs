@@ -141,3 +141,48 @@ public enum PluginPageSection
     Support,
     Automation
 }
+
+/// <summary>
+/// A page a plugin adds to the host's navigation; CreateView is called each time the page opens.
+/// </summary>
+public sealed class PluginPage
+{
+    public required string Id { get; init; }
+    public required string Title { get; init; }
+    public string? Subtitle { get; init; }
+    public int Order { get; init; }
+    public PluginPageSection Section { get; init; }
+    public required Func<UserControl> CreateView { get; init; }
+}
+
+public sealed class ObsBrowserSource
+{
+    public string SceneName { get; set; } = string.Empty;
+    public string SourceName { get; set; } = string.Empty;
+    public string PathOrUrl { get; set; } = string.Empty;
+    public bool UseLocalFile { get; set; }
+    public int Width { get; set; } = 1280;
+    public int Height { get; set; } = 720;
+    public bool Enabled { get; set; } = true;
+    public bool EnableAudio { get; set; }
+}
+
+public sealed class ObsSceneItemTransform
+{
+    public double PositionX { get; set; }
+    public double PositionY { get; set; }
+    public double Rotation { get; set; }
+    public double ScaleX { get; set; } = 1;
+    public double ScaleY { get; set; } = 1;
+    public int Alignment { get; set; }
+    public int CropLeft { get; set; }
+    public int CropTop { get; set; }
+    public int CropRight { get; set; }
+    public int CropBottom { get; set; }
+    public string BoundsType { get; set; } = "OBS_BOUNDS_NONE";
+    public int BoundsAlignment { get; set; }
+    public double BoundsWidth { get; set; }
+    public double BoundsHeight { get; set; }
+    public int SourceWidth { get; set; }
+    public int SourceHeight { get; set; }
+}
