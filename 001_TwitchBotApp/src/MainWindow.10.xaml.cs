@@ -37,7 +37,7 @@ namespace TwitchBotApp
             SaveTwitchFeatures();
 
             if (_twitchFeaturesSettings.PlusProgram.Enabled &&
-                _twitchFeaturesSettings.PlusProgram.TrackingMode == PlusProgramTrackingMode.ExactDays)
+                _twitchFeaturesSettings.PlusProgram.TrackingMode == PlusProgramTrackingMode.Daily)
             {
                 await TryRefreshPlusProgramIfNeededAsync(force: true);
             }

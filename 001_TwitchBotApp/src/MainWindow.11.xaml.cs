@@ -21,7 +21,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using TwitchBotApp.Models;
-using TwitchBotApp.ViewModels;
 using TwitchBotApp.Services;
 using TwitchBotApp.Windows;
 using Timer = System.Timers.Timer;

@@ -618,7 +618,7 @@ namespace TwitchBotApp
 
             QueueStreamAlert(new StreamAlertRequest
             {
-                EventType = sub.IsGift ? TwitchAlertEventType.Gift : TwitchAlertEventType.Subscription,
+                EventType = sub.IsGift ? TwitchAlertEventType.GiftSub : TwitchAlertEventType.Subscribe,
                 DisplayName = sub.UserDisplayName,
                 Login = NormalizeParticipantName(sub.UserDisplayName),
                 Title = sub.IsGift ? "Gift Sub" : "New Subscriber",

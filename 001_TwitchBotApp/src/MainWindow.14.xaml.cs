@@ -24,7 +24,6 @@ using System.Windows.Media.Animation;
 using TwitchBotApp.Models;
 using TwitchBotApp.PluginSdk;
 using TwitchBotApp.Services;
-using TwitchBotApp.Sound;
 namespace TwitchBotApp;
 public partial class MainWindow : Window
 {

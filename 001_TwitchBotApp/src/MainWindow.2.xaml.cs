@@ -9,9 +9,7 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using System.Diagnostics;
 using TwitchBotApp.Models;
-using TwitchBotApp.Plugins;
 using TwitchBotApp.Services;
-using TwitchBotApp.Views;
 
 namespace TwitchBotApp;
 
@@ -329,7 +327,7 @@ public partial class MainWindow : Window
                 });
                 QueueStreamAlert(new StreamAlertRequest
                 {
-                    EventType = sub.IsGift ? TwitchAlertEventType.GiftSub : TwitchAlertEventType.Subscription,
+                    EventType = sub.IsGift ? TwitchAlertEventType.GiftSub : TwitchAlertEventType.Subscribe,
                     DisplayName = sub.UserDisplayName,
                     Login = NormalizeParticipantName(sub.UserDisplayName),
                     Title = sub.IsGift ? "Gift Sub" : "New Subscriber",

@@ -21,9 +21,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using TwitchBotApp.Models;
 using TwitchBotApp.Services;
-using CommandResponseSchedule = TwitchBotApp.Models.CommandResponseSchedule;
-using UserAccount = TwitchBotApp.Models.UserAccount;
-using UserRole = TwitchBotApp.Models.UserRole;
 
 namespace TwitchBotApp
 {

@@ -11,11 +11,8 @@ using System.Threading;
  using System.Windows;
  using System.Windows.Controls;
  using Microsoft.Win32;
- using TwitchBotApp.Commands;
  using TwitchBotApp.Models;
-using TwitchBotApp.Overlays;
  using TwitchBotApp.Services;
- using TwitchBotApp.Themes;
  using TwitchBotApp.Windows;
 
 namespace TwitchBotApp

@@ -1,7 +1,5 @@
 using Microsoft.Win32;
-using TwitchBotApp.Layout;
 using TwitchBotApp.Models;
-using TwitchBotApp.Plugins;
 using TwitchBotApp.Services;
 using System.Collections.Concurrent;
 using System.ComponentModel;

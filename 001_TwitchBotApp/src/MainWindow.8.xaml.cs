@@ -30,10 +30,6 @@ using MessageBoxImage = System.Windows.MessageBoxImage;
 using MessageBoxResult = System.Windows.MessageBoxResult;
 using Shape = System.Windows.Shapes.Shape;
 using Timer = System.Timers.Timer;
-using TwitchBotApp.Services.Obs;
-using TwitchBotApp.Services.Discord;
-using TwitchBotApp.Services.HypeTrains;
-using TwitchBotApp.Services.Shoutouts;
 using TwitchBotApp.Windows;
 
 namespace TwitchBotApp;
@@ -898,7 +894,7 @@ public partial class MainWindow : Window
     {
         var plusSettings = _twitchFeaturesSettings.PlusProgram ?? new PlusProgramSettings();
         if (!plusSettings.Enabled ||
-            plusSettings.TrackingMode != PlusProgramTrackingMode.CaptureForFuture)
+            plusSettings.TrackingMode != PlusProgramTrackingMode.Daily)
         {
             return;
         }

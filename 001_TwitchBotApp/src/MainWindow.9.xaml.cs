@@ -11,8 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using TwitchBotApp.Models;
-using TwitchBotApp.Security;
-using TwitchBotApp.Plugins;
 using TwitchBotApp.Services;
 using Microsoft.Win32;
 

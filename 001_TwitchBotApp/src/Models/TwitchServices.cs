@@ -27,3 +27,21 @@ public sealed record TwitchShoutoutResult(bool Success, bool IsCooldown, TimeSpa
     public static TwitchShoutoutResult Failed(string errorMessage)
         => new(false, false, null, errorMessage);
 }
+
+/// <summary>
+/// One user of Helix GET /users.
+/// </summary>
+public sealed class TwitchUserDto
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = string.Empty;
+
+    [JsonPropertyName("login")]
+    public string Login { get; set; } = string.Empty;
+
+    [JsonPropertyName("display_name")]
+    public string DisplayName { get; set; } = string.Empty;
+
+    [JsonPropertyName("profile_image_url")]
+    public string? ProfileImageUrl { get; set; }
+}

@@ -6,6 +6,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using TwitchBotApp.Models;
 using TwitchBotApp.PluginSdk;
+using CommandAccessLevel = TwitchBotApp.Models.CommandAccessLevel;
+using CommandStepType = TwitchBotApp.Models.CommandStepType;
+using CommandConditionType = TwitchBotApp.Models.CommandConditionType;
 
 namespace TwitchBotApp.Services
 {

@@ -104,7 +104,7 @@ namespace TwitchBotApp.Services
                     ProfileId: profileId,
                     Hash: hash,
                     Files: files,
-                    CapturedAt: DateTimeOffset.UtcNow.ToString("O"));
+                    CreatedAtUtcIso8601: DateTimeOffset.UtcNow.ToString("O"));
             }, System.Windows.Threading.DispatcherPriority.Background, cancellationToken).Task;
         }
 
@@ -148,9 +148,9 @@ namespace TwitchBotApp.Services
                 {
                     return new ProfileImportResult(
                         Ok: false,
-                        Hash: currentHash,
-                        Status: "conflict",
-                        Detail: "Active profile changed since last pull.");
+                        CurrentHash: currentHash,
+                        Error: "conflict",
+                        Message: "Active profile changed since last pull.");
                 }
 
                 // Without a baseline there is nothing to detect a conflict against, so an unforced
@@ -159,9 +159,9 @@ namespace TwitchBotApp.Services
                 {
                     return new ProfileImportResult(
                         Ok: false,
-                        Hash: currentHash,
-                        Status: "expected_hash_required",
-                        Detail: "Pull first to establish a baseline hash, or force import.");
+                        CurrentHash: currentHash,
+                        Error: "expected_hash_required",
+                        Message: "Pull first to establish a baseline hash, or force import.");
                 }
 
                 // Apply known profile files only.
@@ -210,7 +210,7 @@ namespace TwitchBotApp.Services
                 // The result hash is computed from disk after writing, so the caller can use it as
                 // the next expected hash without exporting again.
                 var postHash = ComputeHash(postFiles);
-                return new ProfileImportResult(Ok: true, Hash: postHash, Status: null, Detail: "Imported.");
+                return new ProfileImportResult(Ok: true, CurrentHash: postHash, Error: null, Message: "Imported.");
             }, System.Windows.Threading.DispatcherPriority.Background, cancellationToken).Task;
         }
 

@@ -49,7 +49,7 @@ public static class PlusProgramDailySnapshotRunner
             var plus = features.PlusProgram ?? new PlusProgramSettings();
 
             // Only run if auto-daily is enabled and program is set to Points
-            if (!plus.AutoDailyRunEnabled || !plus.Enabled || plus.TrackingMode != PlusProgramTrackingMode.Points)
+            if (!plus.AutoDailyRunEnabled || !plus.Enabled || plus.TrackingMode != PlusProgramTrackingMode.Daily)
                 return;
 
             // Load auth — need a valid access token + broadcaster id
@@ -140,18 +140,5 @@ public static class PlusProgramDailySnapshotRunner
         // stop.
         return await JsonSerializer.DeserializeAsync<TokenInfo>(stream, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
                ?? new TokenInfo();
-    }
-
-    /// <summary>
-    /// Property names mirror the snake_case fields of the validate response and match them
-    /// case-insensitively.
-    /// </summary>
-    private sealed class TokenInfo
-    {
-        public string Client_Id   { get; set; } = string.Empty;
-        public string Login       { get; set; } = string.Empty;
-        public string User_Id     { get; set; } = string.Empty;
-        public int    Expires_In  { get; set; }
-        public string[]? Scopes   { get; set; }
     }
 }
