@@ -114,7 +114,6 @@ public partial class MainWindow : Window
     private List<RoleDefinition> _roles = [];
     private readonly Dictionary<string, HashSet<string>> _roleMemberLookup = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _roleNameLookup = new(StringComparer.OrdinalIgnoreCase);
-    private Services.ThemedMessageBoxService? _themedMessageBox;
     private TwitchOAuthService? _authService;
     private TwitchOAuthService? _botAuthService;
     private TwitchAuthResult? _authResult;
@@ -123,9 +122,6 @@ public partial class MainWindow : Window
     private CancellationTokenSource? _chatReconnectCancellationTokenSource;
     private CancellationTokenSource? _tokenRefreshCancellationTokenSource;
     private bool _twitchConnectEnabled = true;
-    private TwitchCredentialStateStore? _twitchCredentialStateStore;
-    private LastFmStateStore? _lastFmStateStore;
-    private ClaudeStateStore? _claudeStateStore;
     /// <summary>
     /// Hotkey ids handed to the OS are tracked here so every registration can be undone on close.
     /// </summary>

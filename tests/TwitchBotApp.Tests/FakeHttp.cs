@@ -1,0 +1,26 @@
+using System.Net;
+using System.Text;
+
+namespace TwitchBotApp.Tests;
+
+/// <summary>
+/// Answers each request from a route function and records what was sent (method, URL, headers,
+/// body), so a test can check the request as Twitch would receive it.
+/// </summary>
+public sealed class FakeHttp(Func<HttpRequestMessage, string, (HttpStatusCode Status, string Body)> route) : HttpMessageHandler
+{
+    public List<(HttpRequestMessage Request, string Body)> Requests { get; } = [];
+
+    public HttpClient Client() => new(this);
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        var body = request.Content is null ? string.Empty : await request.Content.ReadAsStringAsync(cancellationToken);
+        Requests.Add((request, body));
+        var (status, answer) = route(request, body);
+        return new HttpResponseMessage(status) { Content = new StringContent(answer, Encoding.UTF8, "application/json") };
+    }
+
+    public static string Header(HttpRequestMessage request, string name) =>
+        request.Headers.TryGetValues(name, out var values) ? string.Join(",", values) : string.Empty;
+}
