@@ -20,4 +20,9 @@ public sealed class TwitchChatMessage
     public bool IsBroadcaster { get; init; }
     public string? MessageId { get; init; }
     public bool IsRedeemMessage { get; init; }
+
+    /// <summary>
+    /// The chat lists (main window, pop-out, overlay) show each line as "sender: text".
+    /// </summary>
+    public override string ToString() => $"{DisplayName}: {Message}";
 }
