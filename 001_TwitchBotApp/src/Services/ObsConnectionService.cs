@@ -410,6 +410,52 @@ public sealed class ObsConnectionService
     }
 
     /// <summary>
+    /// Merges only the text into a text input (GDI+/FreeType "text" setting).
+    /// </summary>
+    public async Task<bool> SetTextInputTextAsync(
+        string inputName,
+        string text,
+        ObsSettings settings,
+        CancellationToken cancellationToken = default)
+    {
+        if (string.IsNullOrWhiteSpace(inputName))
+        {
+            return false;
+        }
+
+        using var client = await ConnectAndIdentifyAsync(settings, cancellationToken).ConfigureAwait(false);
+        if (client == null)
+        {
+            return false;
+        }
+
+        var requestData = new
+        {
+            inputName,
+            inputSettings = new
+            {
+                text = text ?? string.Empty
+            },
+            overlay = true
+        };
+
+        var response = await SendRequestAsync(client, "SetInputSettings", requestData, cancellationToken).ConfigureAwait(false);
+
+        await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "Set text input", cancellationToken).ConfigureAwait(false);
+        if (response?.Success ?? false)
+        {
+            return true;
+        }
+
+        if (!string.IsNullOrWhiteSpace(response?.Error))
+        {
+            throw new InvalidOperationException(response.Error);
+        }
+
+        return false;
+    }
+
+    /// <summary>
     /// Merges only width and height into the input; non-positive sizes are rejected before
     /// connecting.
     /// </summary>

@@ -19,7 +19,7 @@ public sealed class PluginObsService(
     /// Each call fetches the current settings rather than caching them, so plugins always use the
     /// live connection configuration.
     /// </summary>
-    public Task<string> TryGetCurrentProgramSceneNameAsync(CancellationToken cancellationToken = default) =>
+    public Task<string?> TryGetCurrentProgramSceneNameAsync(CancellationToken cancellationToken = default) =>
         obs.GetCurrentProgramSceneNameAsync(getSettings(), cancellationToken);
 
     /// <summary>
@@ -47,6 +47,9 @@ public sealed class PluginObsService(
 
     public Task<bool> RemoveInputAsync(string inputName, CancellationToken cancellationToken = default) =>
         obs.RemoveInputAsync(inputName, getSettings(), cancellationToken);
+
+    public Task<bool> SetTextSourceTextAsync(string inputName, string text, CancellationToken cancellationToken = default) =>
+        obs.SetTextInputTextAsync(inputName, text, getSettings(), cancellationToken);
 
     public async Task<ObsSceneItemTransform?> GetSceneItemTransformAsync(
         string sceneName,
