@@ -33,8 +33,7 @@ namespace TwitchBotApp
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             RegisterGlobalMouseWheelScrolling();
 
-            // In this mode no theme is initialized and base.OnStartup is skipped, so the
-            // StartupUri window is never created.
+            // In this mode no theme is initialized and no main window is created.
             if (e.Args?.Length > 0 && e.Args.Any(static a => string.Equals(a, "--plusprogram-daily-snapshot", StringComparison.OrdinalIgnoreCase)))
             {
                 // Explicit shutdown keeps the app alive with no windows open until the snapshot
@@ -46,6 +45,8 @@ namespace TwitchBotApp
 
             ThemeManager.Initialize(null);
             base.OnStartup(e);
+            MainWindow = new MainWindow();
+            MainWindow.Show();
         }
 
         private async Task RunPlusProgramDailySnapshotAndExitAsync()

@@ -237,7 +237,7 @@ namespace TwitchBotApp
 
         private void ShowRolesView()
         {
-            var view = new RolesWindow(_roles, TryResolveRoleMemberAsync);
+            var view = new RolesWindow(_roles, ResolveUserIdentityFromLoginAsync);
             view.Saved += RolesView_Saved;
             view.CloseRequested += (_, _) => ShowHomeView();
             ShowControlCenterView(view);
@@ -360,7 +360,7 @@ namespace TwitchBotApp
             view.ConnectBotRequested += async (_, _) => await ToggleBotConnectionAsync();
             view.DisconnectBotRequested += async (_, _) => await ToggleBotConnectionAsync();
             view.ConfigureObsRequested += (_, _) => ShowObsSettingsView();
-            view.TestObsRequested += async (_, _) => await UpdateObsConnectionAsync(forceRetry: true);
+            view.TestObsRequested += async (_, _) => await UpdateObsConnectionAsync(showResult: true);
             view.CreateBackupRequested += (_, _) => CreateBackup();
             view.RestoreBackupRequested += (_, _) => RestoreBackup();
             view.DarkModeToggled += (_, isDark) => ThemeManager.ApplyTheme(isDark ? AppTheme.Dark : AppTheme.Light);
@@ -494,7 +494,7 @@ namespace TwitchBotApp
                 }
 
                 view.SetStatus("Checking for updates...");
-                await CheckForUpdatesAsync(showNoUpdate: true, statusSink: view.SetStatus);
+                await CheckForUpdatesAsync(manual: true, statusCallback: view.SetStatus);
             };
             view.CloseRequested += (_, _) => ShowHomeView();
             ShowControlCenterView(view);
@@ -520,8 +520,8 @@ namespace TwitchBotApp
                 seenIds.Add(command.Id);
             }
             // The timed schedule is reconciled before saving so it matches the new command ids.
-            // Passing activate: false updates the schedule without starting anything.
-            ReconcileTimedCommandSchedule(activate: false);
+            // Passing resetExisting: false keeps the due times of commands that stay.
+            ReconcileTimedCommandSchedule(resetExisting: false);
             SaveCommands();
             RefreshQuickBoardMenu();
             UpdateQuickBoardItems();
@@ -604,7 +604,7 @@ namespace TwitchBotApp
         {
             _obsSettings = settings.Clone();
             _obsSettingsStorage.Save(_obsSettings);
-            await UpdateObsConnectionAsync(forceRetry: true);
+            await UpdateObsConnectionAsync(showResult: true);
         }
 
         private void SoundsView_Saved(object? sender, SoundAsset[] updated)

@@ -82,7 +82,7 @@ namespace TwitchBotApp
             SaveTwitchFeatures();
             // Applied after saving so the queue state reflects the new settings before it is
             // rescheduled.
-            ApplyShoutoutQueueSettings();
+            ApplyShoutoutQueueSettings(clearRuntimeQueue: false);
             if (_shoutoutQueueState.Enabled)
             {
                 ScheduleShoutoutQueueProcessing();

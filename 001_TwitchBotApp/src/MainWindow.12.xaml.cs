@@ -106,6 +106,8 @@ namespace TwitchBotApp
         public void InitializeComponent()
         {
             MainWindowRoot = this;
+            // The plugin navigation lists bind to this window's properties.
+            DataContext = this;
             Title = "DalbeRio";
             Width = 1280;
             Height = 800;
@@ -198,9 +200,9 @@ namespace TwitchBotApp
             nav.Children.Add(CreateLayoutButton("Alerts", AlertsMenuItem_Click));
             nav.Children.Add(CreateLayoutButton("Sounds", ManageSoundsMenuItem_Click));
             nav.Children.Add(CreateLayoutButton("Videos", ManageVideosMenuItem_Click));
-            // Binds to "PluginNavItems" on the window's DataContext, so plugin pages appear
-            // between the built-in tools and the fixed entries below.
-            nav.Children.Add(CreatePluginNavItemsControl("PluginNavItems"));
+            // Binds to "AutomationPluginNavigationItems" on the window's DataContext, so automation
+            // plugin pages appear between the built-in tools and the fixed entries below.
+            nav.Children.Add(CreatePluginNavItemsControl(nameof(AutomationPluginNavigationItems)));
 
             nav.Children.Add(CreateLayoutButton("Pick a Card", PickACardNavButton_Click));
             nav.Children.Add(CreateLayoutButton("Redeems", ManageRedeemsMenuItem_Click));
@@ -211,7 +213,7 @@ namespace TwitchBotApp
             nav.Children.Add(CreateLayoutButton("Banned Words", BannedWordsMenuItem_Click));
             nav.Children.Add(CreateLayoutButton("Plugins", PluginsNavButton_Click));
             nav.Children.Add(CreateLayoutButton("Plugin Store", PluginStoreNavButton_Click));
-            nav.Children.Add(CreatePluginNavItemsControl("PluginFooterNavItems"));
+            nav.Children.Add(CreatePluginNavItemsControl(nameof(PluginNavigationItems)));
 
             nav.Children.Add(CreateLayoutButton("Connection Info", ConnectionInfoMenuItem_Click));
             nav.Children.Add(CreateLayoutButton("Settings", SettingsButton_Click));
@@ -226,13 +228,14 @@ namespace TwitchBotApp
 
         /// <summary>
         /// itemsPath is a binding path on the inherited DataContext. Each item needs a Title
-        /// property, and every generated button shares PluginNavButton_Click, which has to tell
-        /// items apart from the sender.
+        /// property; every generated button shares PluginNavButton_Click, which tells items apart
+        /// by the button's Tag (the item).
         /// </summary>
         private ItemsControl CreatePluginNavItemsControl(string itemsPath)
         {
             var navButton = new FrameworkElementFactory(typeof(Button));
             navButton.SetBinding(ContentControl.ContentProperty, new Binding("Title"));
+            navButton.SetBinding(FrameworkElement.TagProperty, new Binding());
             navButton.SetValue(FrameworkElement.MarginProperty, new Thickness(2));
             navButton.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(PluginNavButton_Click));
 
@@ -327,6 +330,7 @@ namespace TwitchBotApp
 
             var entryButton = new FrameworkElementFactory(typeof(Button));
             entryButton.SetBinding(ContentControl.ContentProperty, new Binding("Label"));
+            entryButton.SetBinding(FrameworkElement.TagProperty, new Binding());
             entryButton.SetValue(FrameworkElement.MarginProperty, new Thickness(2));
             entryButton.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(QuickBoardButton_Click));
             // Loaded can fire again when a container is unloaded and reloaded, for example after

@@ -19,6 +19,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using TwitchBotApp.Models;
 using TwitchBotApp.Services;
+using PickACardOverlayViewModel = TwitchBotApp.Models.PickACardGameState;
 using MC = System.Windows.Controls.ColumnDefinition;
 using Path = System.Windows.Shapes.Path;
 using Size = System.Windows.Size;
@@ -102,7 +103,7 @@ public partial class MainWindow : Window
         long Sequence,
         StreamAlertRequest Request,
         bool IgnoreEnabled,
-        TaskCompletionSource<bool> Completion);
+        TaskCompletionSource<bool>? Completion);
 
     private sealed partial record StreamAlertVisualSession(string SceneName, string SourceName, TimeSpan Duration);
 }

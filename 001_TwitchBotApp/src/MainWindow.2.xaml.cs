@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Text.Json;
@@ -10,6 +11,8 @@ using System.Windows.Threading;
 using System.Diagnostics;
 using TwitchBotApp.Models;
 using TwitchBotApp.Services;
+using TwitchBotApp.PluginSdk;
+using ObsSceneItemTransform = TwitchBotApp.Models.ObsSceneItemTransform;
 
 namespace TwitchBotApp;
 
@@ -85,7 +88,7 @@ public partial class MainWindow : Window
     private readonly TwitchClipsService _twitchClipsService;
     private readonly TwitchSubscriptionsService _twitchSubscriptionsService;
     private readonly ProfileStorageService _profileStorage = new();
-    private readonly List<UserProfile> _profiles = [];
+    private List<UserProfile> _profiles = [];
     private UserProfile _activeProfile = new() { Id = "default", Name = "Default" };
     private readonly TwitchStreamService _twitchStreamService = new();
     private readonly TwitchTrackerService _twitchTrackerService = new();
@@ -108,12 +111,12 @@ public partial class MainWindow : Window
     /// Word list, counter, role and reward lookups use case-insensitive keys, so template
     /// references and chat logins match regardless of how the user typed them.
     /// </summary>
-    private readonly Dictionary<string, IReadOnlyList<string>> _wordListLookup = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, IReadOnlyList<string>> _wordListLookup = new(StringComparer.OrdinalIgnoreCase);
     private List<CounterDefinition> _counters = [];
-    private readonly Dictionary<string, int> _counterLookup = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, int> _counterLookup = new(StringComparer.OrdinalIgnoreCase);
     private List<RoleDefinition> _roles = [];
-    private readonly Dictionary<string, HashSet<string>> _roleMemberLookup = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, string> _roleNameLookup = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, HashSet<string>> _roleMemberLookup = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, string> _roleNameLookup = new(StringComparer.OrdinalIgnoreCase);
     private TwitchOAuthService? _authService;
     private TwitchOAuthService? _botAuthService;
     private TwitchAuthResult? _authResult;
@@ -138,7 +141,7 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer _chattersRefreshTimer;
     private readonly DispatcherTimer _timedCommandsTimer;
     private readonly Dictionary<string, ChatParticipantEntry> _participantLookup = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (bool IsMod, bool IsVip, bool IsSub)> _chatterRoleHints = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (bool Broadcaster, bool Moderator, bool Vip)> _chatterRoleHints = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, DateTimeOffset> _linkPermits = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, DateTimeOffset> _recentRaiders = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _userColors = new(StringComparer.OrdinalIgnoreCase);
@@ -444,11 +447,11 @@ public partial class MainWindow : Window
                 SavePickACardSettings();
             }
         };
-        _pluginManager.NavigationItems.CollectionChanged += PluginNavigationItems_CollectionChanged;
-        _pluginManager.AutomationNavigationItems.CollectionChanged += PluginNavigationItems_CollectionChanged;
+        ((INotifyCollectionChanged)_pluginManager.NavigationItems).CollectionChanged += PluginNavigationItems_CollectionChanged;
+        ((INotifyCollectionChanged)_pluginManager.AutomationNavigationItems).CollectionChanged += PluginNavigationItems_CollectionChanged;
 
         _lastStreamId = _streamSessionStorage.LoadLastStreamId();
-        UpdateStreamStatusButton();
+        UpdateStreamStatusButton(_isStreamLive);
 
         ChatListBox.ItemsSource = _chatMessages;
         QuickBoardItemsControl.ItemsSource = _quickBoardEntries;

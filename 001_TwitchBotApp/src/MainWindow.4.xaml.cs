@@ -20,10 +20,11 @@ using TwitchBotApp.Models;
 using TwitchBotApp.PluginSdk;
 using TwitchBotApp.Services;
 using TwitchBotApp.Utilities;
+using CommandAccessLevel = TwitchBotApp.Models.CommandAccessLevel;
 
 namespace TwitchBotApp
 {
-    public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+    public partial class MainWindow : Window
     {
         private bool UserHasRequiredAccess(CustomCommand command, TwitchChatMessage message)
         {
@@ -344,7 +345,7 @@ namespace TwitchBotApp
                 TryAddGiveawayEntry(message);
             });
 
-            HandleCommandAsync(message);
+            _ = HandleCommandAsync(message);
             // The remaining handlers are started without being awaited and run concurrently. Their
             // order here sets the order in which they start, not the order in which they finish.
             _ = _pluginManager.HandleChatMessageAsync(message);
@@ -491,11 +492,11 @@ namespace TwitchBotApp
 
         private void EventSubClient_StreamOnline(object? sender, StreamStatusEventArgs e)
         {
-            // Live state is saved with statusKnown false until the refresh below confirms it,
-            // while offline is saved as already known.
+            // Live state is saved with offlineConfirmed false, while offline is saved as
+            // confirmed.
             _isStreamLive = true;
             _streamStatusConfirmedOffline = false;
-            _streamSessionStorage.SaveState(_lastStreamId, isLive: true, statusKnown: false);
+            _streamSessionStorage.SaveState(_lastStreamId, isLive: true, offlineConfirmed: false);
 
             Dispatcher.Invoke(() => UpdateStreamStatusButton(true));
             _ = RefreshStreamStatusAsync(false);
@@ -508,7 +509,7 @@ namespace TwitchBotApp
             _isStreamLive = false;
             _latestStreamInfo = null;
             _streamStatusConfirmedOffline = true;
-            _streamSessionStorage.SaveState(_lastStreamId, isLive: false, statusKnown: true);
+            _streamSessionStorage.SaveState(_lastStreamId, isLive: false, offlineConfirmed: true);
             Dispatcher.Invoke(() => UpdateStreamStatusButton(false));
         }
 
@@ -656,9 +657,12 @@ namespace TwitchBotApp
                 return;
             }
 
-            // The raid is marked before the alert is queued. The alert itself is queued whether or
-            // not a mark already existed.
-            _ = TryMarkRaidHandled(login);
+            // A raid reported both over chat and EventSub is marked once; the second report
+            // queues no second alert.
+            if (!TryMarkRaidHandled(login))
+            {
+                return;
+            }
 
             var username = string.IsNullOrWhiteSpace(raiderDisplayName) ? login : raiderDisplayName;
             await QueueStreamAlertAsync(new StreamAlertRequest
@@ -747,41 +751,6 @@ namespace TwitchBotApp
             // The processor runs on the thread pool. UI work inside it must go through the
             // dispatcher.
             _ = Task.Run(ProcessStreamAlertQueueAsync);
-        }
-
-        private async Task ProcessStreamAlertQueueAsync()
-        {
-            try
-            {
-                // Alerts play strictly one after another, in enqueue order. A failure in one alert
-                // is logged and turned into a false result, so the loop keeps draining the rest.
-                while (TryDequeueStreamAlert(out var queuedAlert) && queuedAlert is not null)
-                {
-                    try
-                    {
-                        await PlayStreamAlertAsync(queuedAlert.Request, queuedAlert.IgnoreEnabled)
-                            .ConfigureAwait(false);
-                        queuedAlert.CompletionSource?.TrySetResult(true);
-                    }
-                    catch (Exception ex)
-                    {
-                        TwitchDiagnosticsLog.Write($"Alerts stage failed for '{queuedAlert.Request.EventType}': {ex}");
-                        queuedAlert.CompletionSource?.TrySetResult(false);
-                    }
-                }
-            }
-            finally
-            {
-                // The flag is cleared before the queue is checked again. An alert enqueued after
-                // the loop's last empty dequeue, but before this reset, saw the flag still set and
-                // did not start a processor. The recheck below starts one for it, so no alert is
-                // left stranded.
-                Interlocked.Exchange(ref _streamAlertProcessorScheduled, 0);
-                if (HasQueuedStreamAlert())
-                {
-                    EnsureStreamAlertProcessor();
-                }
-            }
         }
 
         private async Task TestAlertAsync(TwitchAlertEventType eventType)
@@ -911,7 +880,7 @@ namespace TwitchBotApp
 
             try
             {
-                var (_, soundError) = await TryPlaySoundAssetAsync(soundId, waitForPlaybackCompletion: true).ConfigureAwait(false);
+                var (_, soundError) = await TryPlaySoundAssetAsync(soundId, waitForCompletion: true).ConfigureAwait(false);
                 if (!string.IsNullOrWhiteSpace(soundError))
                 {
                     TwitchDiagnosticsLog.Write($"Alerts sound failed: {soundError}");

@@ -198,8 +198,7 @@ namespace TwitchBotApp
                     sourceName,
                     path,
                     _obsSettings,
-                    includeInscene: false,
-                    showBeforePlayback: false).ConfigureAwait(false);
+                    sceneItemEnabled: false).ConfigureAwait(false);
 
                 // One retry after removing any existing input with this name. The first attempt
                 // can fail when a stale input already uses it. The removal error is ignored
@@ -219,8 +218,7 @@ namespace TwitchBotApp
                         sourceName,
                         path,
                         _obsSettings,
-                        includeInscene: false,
-                        showBeforePlayback: false).ConfigureAwait(false);
+                        sceneItemEnabled: false).ConfigureAwait(false);
                 }
 
                 if (!playbackStarted)

@@ -663,7 +663,7 @@ public partial class MainWindow
 
     private async Task<string?> TryGetBroadcasterProfileImageForOverlayAsync()
     {
-        string? profileUrl = await TryGetBroadcasterProfileImageUrlAsync().ConfigureAwait(false);
+        string? profileUrl = await TryResolveChannelProfileImageUrlAsync().ConfigureAwait(false);
         if (string.IsNullOrWhiteSpace(profileUrl))
         {
             return null;

@@ -55,7 +55,7 @@ public partial class MainWindow : Window
 
     private async void ConnectionNavButton_Click(object sender, RoutedEventArgs e)
     {
-        await RefreshStreamStatusAsync(force: true);
+        await RefreshStreamStatusAsync(showDetails: true);
     }
 
     private void QuickBoardNavButton_Click(object sender, RoutedEventArgs e)

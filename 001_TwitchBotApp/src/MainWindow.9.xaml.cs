@@ -146,11 +146,11 @@ public partial class MainWindow : Window
                     case CommandStepType.Sound:
                         // The sound and video calls are not awaited, so the next step starts while
                         // playback is still running.
-                        TryPlaySoundAssetAsync(step.SoundId, forPreview: false);
+                        _ = TryPlaySoundAssetAsync(step.SoundId ?? "");
                         break;
 
                     case CommandStepType.Video:
-                        TryPlayVideoByIdAsync(step.VideoId, forPreview: false);
+                        _ = TryPlayVideoByIdAsync(step.VideoId ?? "", showErrors: false);
                         break;
 
                     case CommandStepType.ObsAction:
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
                                     displayName,
                                     subCommand.Trigger,
                                     string.Empty,
-                                    NormalizeParticipantName(displayName),
+                                    callerLoginNormalized,
                                     localStack,
                                     depth + 1).ConfigureAwait(false);
                             }
@@ -285,7 +285,7 @@ public partial class MainWindow : Window
                 try
                 {
                     await chatClient.SendMessageAsync(trimmed).ConfigureAwait(false);
-                    EchoOutgoingMessage(trimmed);
+                    EchoCommandReply(trimmed);
                 }
                 catch (Exception ex)
                 {

@@ -682,7 +682,7 @@ public partial class MainWindow
         {
             // ConfigureAwait(false) lets the image download run off the UI thread. All control
             // updates below go back through the Dispatcher.
-            var imageUrl = await TryGetBroadcasterProfileImageUrlAsync().ConfigureAwait(false);
+            var imageUrl = await TryResolveChannelProfileImageUrlAsync().ConfigureAwait(false);
             BitmapImage? bitmap = null;
 
             if (!string.IsNullOrWhiteSpace(imageUrl))

@@ -774,7 +774,7 @@ namespace TwitchBotApp
                     // Recording a confirmed offline state lets the next live stream with no stored
                     // id reset the counters.
                     _streamStatusConfirmedOffline = true;
-                    _streamSessionStorage.SaveState(_lastStreamId, isStreamLive: false, preserveOfflineState: true);
+                    _streamSessionStorage.SaveState(_lastStreamId, isLive: false, offlineConfirmed: true);
                 }
 
                 await Dispatcher.InvokeAsync(() =>
@@ -831,7 +831,7 @@ namespace TwitchBotApp
                 }
 
                 _lastStreamId = normalizedCurrentId;
-                _streamSessionStorage.SaveState(_lastStreamId, isStreamLive: true, preserveOfflineState: false);
+                _streamSessionStorage.SaveState(_lastStreamId, isLive: true, offlineConfirmed: false);
                 return;
             }
 
@@ -841,7 +841,7 @@ namespace TwitchBotApp
 
             if (!isDifferentStream)
             {
-                _streamSessionStorage.SaveState(_lastStreamId, isStreamLive: true, preserveOfflineState: false);
+                _streamSessionStorage.SaveState(_lastStreamId, isLive: true, offlineConfirmed: false);
                 return;
             }
 
@@ -849,7 +849,7 @@ namespace TwitchBotApp
             // the reset rather than skipping it.
             ResetCountersForNewStream();
             _lastStreamId = normalizedCurrentId;
-            _streamSessionStorage.SaveState(_lastStreamId, isStreamLive: true, preserveOfflineState: false);
+            _streamSessionStorage.SaveState(_lastStreamId, isLive: true, offlineConfirmed: false);
         }
 
         private void ResetCountersForNewStream()

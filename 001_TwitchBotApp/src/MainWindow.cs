@@ -98,7 +98,7 @@ namespace TwitchBotApp
             _commands = _commandStorageService.Load();
             // This runs right after commands load, because timed-command schedules depend on the
             // freshly loaded command list.
-            ReconcileTimedCommandSchedule(showPreview: true);
+            ReconcileTimedCommandSchedule(resetExisting: true);
             _obsActions = _obsActionStorage.Load();
             _browserSources = _browserSourceStorage.Load();
             _rewardActions = _rewardActionStorage.Load();
@@ -554,8 +554,9 @@ namespace TwitchBotApp
 
                 _authStateStorage.Save(_authResult);
             }
-            else if (!_moderationService.IsReady && !string.IsNullOrWhiteSpace(_channelId))
+            else if (!string.IsNullOrWhiteSpace(_channelId))
             {
+                // Also after a token refresh, so moderation uses the current token.
                 _moderationService.Configure(_settings.ClientId, _authResult.AccessToken, _channelId, _channelId);
             }
 

@@ -61,6 +61,35 @@ public sealed class TwitchModerationService(HttpClient httpClient)
     public Task DeleteMessageAsync(string messageId) =>
         SendAsync(HttpMethod.Delete, $"/moderation/chat?{ChannelModeratorQuery()}&message_id={HelixRequest.Escape(messageId)}");
 
+    /// <summary>
+    /// Sends a Helix shoutout from the channel to the user. Twitch's cooldown answer (429) comes
+    /// back as a cooldown result with the wait it names, other failures as a failed result.
+    /// </summary>
+    public async Task<TwitchShoutoutResult> SendShoutoutAsync(string login)
+    {
+        var userId = await ResolveUserIdAsync(login).ConfigureAwait(false);
+        using var request = new HttpRequestMessage(HttpMethod.Post,
+            $"{HelixRequest.BaseUrl}/chat/shoutouts?from_broadcaster_id={HelixRequest.Escape(_broadcasterId)}&to_broadcaster_id={HelixRequest.Escape(userId)}&moderator_id={HelixRequest.Escape(_moderatorId)}");
+        request.Headers.TryAddWithoutValidation("Client-Id", _clientId);
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _accessToken);
+        using var response = await httpClient.SendAsync(request).ConfigureAwait(false);
+        if (response.IsSuccessStatusCode)
+            return TwitchShoutoutResult.Completed();
+
+        var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+        if ((int)response.StatusCode == 429)
+        {
+            // Ratelimit-Reset is the Unix time at which Twitch accepts the next shoutout.
+            var retryAfter = response.Headers.TryGetValues("Ratelimit-Reset", out var values)
+                             && long.TryParse(values.FirstOrDefault(), out var reset)
+                ? DateTimeOffset.FromUnixTimeSeconds(reset) - DateTimeOffset.UtcNow
+                : TimeSpan.FromMinutes(2);
+            return TwitchShoutoutResult.Cooldown(retryAfter > TimeSpan.Zero ? retryAfter : TimeSpan.FromSeconds(1), body);
+        }
+
+        return TwitchShoutoutResult.Failed($"Twitch shoutout failed ({(int)response.StatusCode}): {body}");
+    }
+
     private async Task ChangeRoleAsync(HttpMethod method, string path, string login)
     {
         var userId = await ResolveUserIdAsync(login).ConfigureAwait(false);
