@@ -43,9 +43,10 @@ public partial class MainWindow : Window
                 catch (Exception ex)
                 {
                     TwitchDiagnosticsLog.Write($"Alerts playback failed for '{item.Request.EventType}' (sequence {item.Sequence}): {ex}");
-                    // A failed alert completes its waiter with the exception and the loop moves
-                    // on, so one bad alert never blocks the ones queued behind it.
-                    item.Completion?.TrySetException(ex);
+                    // A failed alert completes its waiter with false (awaiting event handlers must
+                    // not fault) and the loop moves on, so one bad alert never blocks the ones
+                    // queued behind it.
+                    item.Completion?.TrySetResult(false);
                 }
             }
         }

@@ -665,6 +665,12 @@ namespace TwitchBotApp
             }
 
             var username = string.IsNullOrWhiteSpace(raiderDisplayName) ? login : raiderDisplayName;
+            _pluginTwitchEventFeed.PublishRaid(new PluginRaidEventArgs
+            {
+                RaiderLogin = login,
+                RaiderDisplayName = username,
+                ViewerCount = Math.Max(0, viewerCount)
+            });
             await QueueStreamAlertAsync(new StreamAlertRequest
             {
                 EventType = TwitchAlertEventType.Raid,
