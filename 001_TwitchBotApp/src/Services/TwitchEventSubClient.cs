@@ -92,6 +92,8 @@ public sealed class TwitchEventSubClient : IAsyncDisposable
             try
             {
                 var builder = new StringBuilder();
+                var decoder = Encoding.UTF8.GetDecoder();
+                var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
                 System.Net.WebSockets.WebSocketReceiveResult result;
                 do
                 {
@@ -100,9 +102,8 @@ public sealed class TwitchEventSubClient : IAsyncDisposable
                     {
                         return;
                     }
-                    // Each fragment is decoded on its own, so a multi-byte UTF-8 character split
-                    // across two receives can be decoded wrongly.
-                    builder.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    // The decoder keeps the bytes of a UTF-8 character split across two receives.
+                    builder.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
                 }
                 while (!result.EndOfMessage);
 
@@ -127,7 +128,7 @@ public sealed class TwitchEventSubClient : IAsyncDisposable
     /// Messages without metadata.message_type, and types other than welcome, reconnect and
     /// notification (such as keepalives), are dropped.
     /// </summary>
-    private async Task HandleMessageAsync(string json)
+    internal async Task HandleMessageAsync(string json)
     {
         try
         {

@@ -98,44 +98,79 @@ public sealed class TwitchIrcClient : IAsyncDisposable
                 break;
             }
 
-            if (line is null)
+            if (line is null || !await ProcessLineAsync(line).ConfigureAwait(false))
             {
                 break;
-            }
-
-            LogIrc(line);
-
-            if (line.StartsWith("PING", StringComparison.OrdinalIgnoreCase))
-            {
-                // The reply keeps the server's payload after PING, which the server expects back
-                // unchanged.
-                await SendRawAsync(line.Replace("PING", "PONG", StringComparison.OrdinalIgnoreCase)).ConfigureAwait(false);
-            }
-            else if (line.Contains("Login authentication failed", StringComparison.OrdinalIgnoreCase))
-            {
-                SystemMessage?.Invoke(this, "Twitch rejected the chat login. Try reconnecting.");
-                break;
-            }
-            else if (line.Contains("NOTICE", StringComparison.OrdinalIgnoreCase))
-            {
-                var noticeText = ExtractNotice(line);
-                if (!string.IsNullOrWhiteSpace(noticeText))
-                {
-                    NoticeReceived?.Invoke(this, new TwitchNoticeMessage
-                    {
-                        Text = noticeText!,
-                        MessageId = ExtractTag(line, "msg-id")
-                    });
-                    SystemMessage?.Invoke(this, noticeText!);
-                }
-            }
-            else
-            {
-                HandleMembershipEvents(line);
-                HandleRaidNotice(line);
-                ParseMessage(line);
             }
         }
+    }
+
+    /// <summary>
+    /// Handles one received line; false when the connection is over (the login was refused).
+    /// Lines are routed by their IRC command, so a chat text that merely mentions a command word
+    /// stays chat.
+    /// </summary>
+    internal async Task<bool> ProcessLineAsync(string line)
+    {
+        LogIrc(line);
+        var command = GetIrcCommand(line);
+
+        if (line.StartsWith("PING", StringComparison.OrdinalIgnoreCase))
+        {
+            // The reply keeps the server's payload after PING, which the server expects back
+            // unchanged.
+            await SendRawAsync(line.Replace("PING", "PONG", StringComparison.OrdinalIgnoreCase)).ConfigureAwait(false);
+        }
+        else if (command == "NOTICE" && line.Contains("Login authentication failed", StringComparison.OrdinalIgnoreCase))
+        {
+            SystemMessage?.Invoke(this, "Twitch rejected the chat login. Try reconnecting.");
+            return false;
+        }
+        else if (command == "NOTICE")
+        {
+            var noticeText = ExtractNotice(line);
+            if (!string.IsNullOrWhiteSpace(noticeText))
+            {
+                NoticeReceived?.Invoke(this, new TwitchNoticeMessage
+                {
+                    Text = noticeText!,
+                    MessageId = ExtractTag(line, "msg-id")
+                });
+                SystemMessage?.Invoke(this, noticeText!);
+            }
+        }
+        else
+        {
+            if (command is "353" or "JOIN" or "PART")
+            {
+                HandleMembershipEvents(line);
+            }
+
+            HandleRaidNotice(line);
+            ParseMessage(line);
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// The command word of an IRC line, after the optional "@tags" and ":prefix" parts.
+    /// </summary>
+    private static string GetIrcCommand(string line)
+    {
+        var parts = line.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+        var index = 0;
+        if (index < parts.Length && parts[index].StartsWith('@'))
+        {
+            index++;
+        }
+
+        if (index < parts.Length && parts[index].StartsWith(':'))
+        {
+            index++;
+        }
+
+        return index < parts.Length ? parts[index] : string.Empty;
     }
 
     private async Task SendRawAsync(string message)
@@ -303,9 +338,9 @@ public sealed class TwitchIrcClient : IAsyncDisposable
 
     private static string? ExtractNotice(string line)
     {
-        // Takes text after the first " :" in the whole line, so a tag value containing " :" would
-        // cut the notice early.
-        var noticeIndex = line.IndexOf(" :", StringComparison.Ordinal);
+        // Takes the trailing text after the NOTICE command and its target ("NOTICE #chan :text").
+        var commandIndex = line.IndexOf(" NOTICE ", StringComparison.Ordinal);
+        var noticeIndex = line.IndexOf(" :", Math.Max(0, commandIndex), StringComparison.Ordinal);
         if (noticeIndex < 0 || noticeIndex + 2 >= line.Length)
         {
             return null;
@@ -331,17 +366,9 @@ public sealed class TwitchIrcClient : IAsyncDisposable
 
         var tags = line[1..spaceIndex];
         var token = tagName + "=";
-        // Plain substring search, so "id=" also matches inside "msg-id=" or "user-id=" if that tag
-        // comes first; the first match wins.
-        var index = tags.IndexOf(token, StringComparison.Ordinal);
-        if (index < 0)
-        {
-            return null;
-        }
-
-        var rest = tags[(index + token.Length)..];
-        var semi = rest.IndexOf(';');
-        return semi < 0 ? rest : rest[..semi];
+        // Whole tag names only, so "id" does not match inside "msg-id" or "user-id".
+        var tag = tags.Split(';').FirstOrDefault(t => t.StartsWith(token, StringComparison.Ordinal));
+        return tag?[token.Length..];
     }
 
     private static string? ExtractUserFromPrefix(string line)

@@ -1,0 +1,303 @@
+// STAND-IN: a small obs-websocket v5 server replacing OBS Studio for the tests. It is not OBS:
+// it speaks the protocol's handshake (Hello, Identify with optional password authentication,
+// Identified) and answers the requests ObsConnectionService sends for scenes, inputs and scene
+// items from in-memory state, on a local WebSocket (127.0.0.1, a free port).
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace ObsStandIn;
+
+public sealed class ObsWebSocketStandIn : IDisposable
+{
+    private sealed record SceneItem(int Id, string SourceName)
+    {
+        public bool Enabled { get; set; } = true;
+        public JsonObject Transform { get; } = new()
+        {
+            ["positionX"] = 0.0, ["positionY"] = 0.0, ["rotation"] = 0.0, ["scaleX"] = 1.0, ["scaleY"] = 1.0,
+            ["alignment"] = 5, ["boundsType"] = "OBS_BOUNDS_NONE", ["boundsAlignment"] = 0, ["boundsWidth"] = 0.0,
+            ["boundsHeight"] = 0.0, ["cropLeft"] = 0, ["cropTop"] = 0, ["cropRight"] = 0, ["cropBottom"] = 0,
+            ["sourceWidth"] = 0.0, ["sourceHeight"] = 0.0
+        };
+    }
+
+    private sealed record Input(string Kind, JsonObject Settings);
+
+    private readonly object _sync = new();
+    private readonly Dictionary<string, List<SceneItem>> _scenes = new();
+    private readonly Dictionary<string, Input> _inputs = new();
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private readonly CancellationTokenSource _stop = new();
+    private readonly string? _password;
+    private int _nextSceneItemId;
+
+    public ObsWebSocketStandIn(string? password = null)
+    {
+        _password = password;
+        _listener.Start();
+        _ = AcceptLoopAsync();
+    }
+
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+    public string CurrentProgramScene { get; private set; } = string.Empty;
+
+    /// <summary>Identify messages refused for a wrong password.</summary>
+    public int RejectedIdentifies { get; private set; }
+
+    public void AddScene(string sceneName)
+    {
+        lock (_sync)
+        {
+            _scenes.TryAdd(sceneName, []);
+            if (CurrentProgramScene.Length == 0)
+                CurrentProgramScene = sceneName;
+        }
+    }
+
+    public void AddInput(string sceneName, string inputName, string inputKind)
+    {
+        lock (_sync)
+        {
+            _inputs[inputName] = new Input(inputKind, []);
+            _scenes[sceneName].Add(new SceneItem(++_nextSceneItemId, inputName));
+        }
+    }
+
+    /// <summary>The input's kind and a copy of its settings, or null when it does not exist.</summary>
+    public (string Kind, JsonObject Settings)? FindInput(string inputName)
+    {
+        lock (_sync)
+            return _inputs.TryGetValue(inputName, out var input) ? (input.Kind, (JsonObject)input.Settings.DeepClone()) : null;
+    }
+
+    /// <summary>The scene item showing the source, with a copy of its transform, or null.</summary>
+    public (int Id, bool Enabled, JsonObject Transform)? FindSceneItem(string sceneName, string sourceName)
+    {
+        lock (_sync)
+        {
+            var item = _scenes.GetValueOrDefault(sceneName)?.FirstOrDefault(i => i.SourceName == sourceName);
+            return item is null ? null : (item.Id, item.Enabled, (JsonObject)item.Transform.DeepClone());
+        }
+    }
+
+    public void Dispose()
+    {
+        _stop.Cancel();
+        _listener.Stop();
+    }
+
+    private async Task AcceptLoopAsync()
+    {
+        while (!_stop.IsCancellationRequested)
+        {
+            TcpClient tcp;
+            try
+            {
+                tcp = await _listener.AcceptTcpClientAsync(_stop.Token);
+            }
+            catch (Exception)
+            {
+                return;
+            }
+
+            _ = ServeAsync(tcp);
+        }
+    }
+
+    private async Task ServeAsync(TcpClient tcp)
+    {
+        using var _ = tcp;
+        try
+        {
+            var stream = tcp.GetStream();
+            if (!await UpgradeAsync(stream))
+                return;
+            using var socket = WebSocket.CreateFromStream(stream, new WebSocketCreationOptions { IsServer = true });
+            var salt = Convert.ToBase64String(RandomNumberGenerator.GetBytes(16));
+            var challenge = Convert.ToBase64String(RandomNumberGenerator.GetBytes(16));
+            var hello = new JsonObject { ["obsWebSocketVersion"] = "5.0.0", ["rpcVersion"] = 1 };
+            if (_password is not null)
+                hello["authentication"] = new JsonObject { ["challenge"] = challenge, ["salt"] = salt };
+            await SendAsync(socket, 0, hello);
+
+            var identify = await ReceiveAsync(socket);
+            if (identify?["op"]?.GetValue<int>() != 1)
+                return;
+            if (_password is not null && identify["d"]?["authentication"]?.GetValue<string>() != Sha256Base64(Sha256Base64(_password + salt) + challenge))
+            {
+                lock (_sync)
+                    RejectedIdentifies++;
+                await socket.CloseAsync((WebSocketCloseStatus)4009, "Authentication failed.", CancellationToken.None);
+                return;
+            }
+
+            await SendAsync(socket, 2, new JsonObject { ["negotiatedRpcVersion"] = 1 });
+            while (await ReceiveAsync(socket) is { } message)
+            {
+                if (message["op"]?.GetValue<int>() != 6)
+                    continue;
+                var d = message["d"]!;
+                var (ok, code, comment, data) = Handle(d["requestType"]!.GetValue<string>(), d["requestData"] as JsonObject ?? []);
+                var response = new JsonObject
+                {
+                    ["requestType"] = d["requestType"]!.GetValue<string>(),
+                    ["requestId"] = d["requestId"]!.GetValue<string>(),
+                    ["requestStatus"] = new JsonObject { ["result"] = ok, ["code"] = code, ["comment"] = comment }
+                };
+                if (data is not null)
+                    response["responseData"] = data;
+                await SendAsync(socket, 7, response);
+            }
+        }
+        catch (Exception)
+        {
+            // A client that goes away mid-conversation ends only its own connection.
+        }
+    }
+
+    private (bool Ok, int Code, string? Comment, JsonObject? Data) Handle(string type, JsonObject r)
+    {
+        static (bool, int, string?, JsonObject?) Ok(JsonObject? data = null) => (true, 100, null, data);
+        static (bool, int, string?, JsonObject?) Missing(string what) => (false, 600, $"No {what} was found.", null);
+
+        lock (_sync)
+        {
+            string Str(string name) => r[name]?.GetValue<string>() ?? string.Empty;
+            List<SceneItem>? Scene() => _scenes.GetValueOrDefault(Str("sceneName"));
+            SceneItem? ItemById() => Scene()?.FirstOrDefault(i => i.Id == r["sceneItemId"]?.GetValue<int>());
+
+            switch (type)
+            {
+                case "GetSceneList":
+                    return Ok(new JsonObject
+                    {
+                        ["currentProgramSceneName"] = CurrentProgramScene,
+                        ["scenes"] = new JsonArray(_scenes.Keys.Select((n, i) => (JsonNode)new JsonObject { ["sceneName"] = n, ["sceneIndex"] = i }).ToArray())
+                    });
+                case "GetCurrentProgramScene":
+                    return Ok(new JsonObject { ["currentProgramSceneName"] = CurrentProgramScene });
+                case "SetCurrentProgramScene":
+                    if (Scene() is null) return Missing("scene");
+                    CurrentProgramScene = Str("sceneName");
+                    return Ok();
+                case "CreateScene":
+                    return _scenes.TryAdd(Str("sceneName"), []) ? Ok() : (false, 601, "A scene by that name already exists.", null);
+                case "GetInputSettings":
+                    return _inputs.TryGetValue(Str("inputName"), out var found)
+                        ? Ok(new JsonObject { ["inputKind"] = found.Kind, ["inputSettings"] = found.Settings.DeepClone() })
+                        : Missing("input");
+                case "CreateInput":
+                {
+                    if (_inputs.ContainsKey(Str("inputName"))) return (false, 601, "An input by that name already exists.", null);
+                    if (Scene() is not { } scene) return Missing("scene");
+                    _inputs[Str("inputName")] = new Input(Str("inputKind"), r["inputSettings"]?.DeepClone() as JsonObject ?? []);
+                    var item = new SceneItem(++_nextSceneItemId, Str("inputName")) { Enabled = r["sceneItemEnabled"]?.GetValue<bool>() ?? true };
+                    scene.Add(item);
+                    return Ok(new JsonObject { ["sceneItemId"] = item.Id });
+                }
+                case "SetInputSettings":
+                {
+                    if (!_inputs.TryGetValue(Str("inputName"), out var input)) return Missing("input");
+                    if (r["overlay"]?.GetValue<bool>() == false) input.Settings.Clear();
+                    foreach (var (key, value) in r["inputSettings"] as JsonObject ?? [])
+                        input.Settings[key] = value?.DeepClone();
+                    return Ok();
+                }
+                case "RemoveInput":
+                    if (!_inputs.Remove(Str("inputName"))) return Missing("input");
+                    foreach (var items in _scenes.Values)
+                        items.RemoveAll(i => i.SourceName == Str("inputName"));
+                    return Ok();
+                case "GetSceneItemId":
+                {
+                    var item = Scene()?.FirstOrDefault(i => i.SourceName == Str("sourceName"));
+                    return item is null ? Missing("scene item") : Ok(new JsonObject { ["sceneItemId"] = item.Id });
+                }
+                case "CreateSceneItem":
+                {
+                    if (Scene() is not { } scene || !_inputs.ContainsKey(Str("sourceName"))) return Missing("scene or source");
+                    var item = new SceneItem(++_nextSceneItemId, Str("sourceName")) { Enabled = r["sceneItemEnabled"]?.GetValue<bool>() ?? true };
+                    scene.Add(item);
+                    return Ok(new JsonObject { ["sceneItemId"] = item.Id });
+                }
+                case "GetSceneItemList":
+                    return Scene() is { } listed
+                        ? Ok(new JsonObject
+                        {
+                            ["sceneItems"] = new JsonArray(listed.Select(i => (JsonNode)new JsonObject
+                            {
+                                ["sceneItemId"] = i.Id, ["sourceName"] = i.SourceName, ["sceneItemEnabled"] = i.Enabled,
+                                ["inputKind"] = _inputs.GetValueOrDefault(i.SourceName)?.Kind, ["isGroup"] = false
+                            }).ToArray())
+                        })
+                        : Missing("scene");
+                case "SetSceneItemEnabled":
+                    if (ItemById() is not { } shown) return Missing("scene item");
+                    shown.Enabled = r["sceneItemEnabled"]!.GetValue<bool>();
+                    return Ok();
+                case "GetSceneItemTransform":
+                    return ItemById() is { } read ? Ok(new JsonObject { ["sceneItemTransform"] = read.Transform.DeepClone() }) : Missing("scene item");
+                case "SetSceneItemTransform":
+                    if (ItemById() is not { } moved) return Missing("scene item");
+                    foreach (var (key, value) in r["sceneItemTransform"] as JsonObject ?? [])
+                        moved.Transform[key] = value?.DeepClone();
+                    return Ok();
+                default:
+                    return (false, 204, $"Request type '{type}' is not handled by the stand-in.", null);
+            }
+        }
+    }
+
+    private static async Task<bool> UpgradeAsync(NetworkStream stream)
+    {
+        var header = new StringBuilder();
+        var buffer = new byte[1];
+        while (!header.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal))
+        {
+            if (await stream.ReadAsync(buffer) == 0)
+                return false;
+            header.Append((char)buffer[0]);
+        }
+
+        var key = header.ToString().Split("\r\n")
+            .FirstOrDefault(l => l.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase))?["Sec-WebSocket-Key:".Length..].Trim();
+        if (key is null)
+            return false;
+        var accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+        await stream.WriteAsync(Encoding.ASCII.GetBytes(
+            $"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n"));
+        return true;
+    }
+
+    private static Task SendAsync(WebSocket socket, int op, JsonObject d) =>
+        socket.SendAsync(Encoding.UTF8.GetBytes(new JsonObject { ["op"] = op, ["d"] = d }.ToJsonString()), WebSocketMessageType.Text, true, CancellationToken.None);
+
+    private static async Task<JsonNode?> ReceiveAsync(WebSocket socket)
+    {
+        using var message = new MemoryStream();
+        var buffer = new byte[4096];
+        WebSocketReceiveResult result;
+        do
+        {
+            result = await socket.ReceiveAsync(buffer, CancellationToken.None);
+            if (result.MessageType == WebSocketMessageType.Close)
+            {
+                // Answer the client's close so its CloseAsync completes.
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                return null;
+            }
+
+            message.Write(buffer, 0, result.Count);
+        }
+        while (!result.EndOfMessage);
+        return JsonNode.Parse(message.ToArray());
+    }
+
+    private static string Sha256Base64(string input) => Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(input)));
+}
