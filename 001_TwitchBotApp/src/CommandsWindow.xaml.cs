@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using TwitchBotApp.Models;
+using TwitchBotApp.Utilities;
 
 namespace TwitchBotApp;
 
@@ -16,7 +17,6 @@ namespace TwitchBotApp;
 /// </summary>
 public partial class CommandsWindow : UserControl, IAutoSaveView
 {
-    private const string NoHotkey = "None";
     private readonly HashSet<int> _hotkeysUsedElsewhere;
     private readonly List<RoleDefinition> _roles;
     private readonly Action<IReadOnlyList<CustomCommand>> _applyUpdates;
@@ -79,14 +79,9 @@ public partial class CommandsWindow : UserControl, IAutoSaveView
         EditorPanel.DataContext = command;
         EditorPanel.IsEnabled = command is not null;
         // Numpad keys taken by OBS actions or by other commands are not offered.
-        var taken = Commands.Where(c => !ReferenceEquals(c, command) && c.HotkeyNumber.HasValue)
-            .Select(c => c.HotkeyNumber!.Value)
-            .Concat(_hotkeysUsedElsewhere)
-            .ToHashSet();
-        var choices = new List<object> { NoHotkey };
-        choices.AddRange(Enumerable.Range(0, 10).Where(n => !taken.Contains(n)).Cast<object>());
-        HotkeyComboBox.ItemsSource = choices;
-        HotkeyComboBox.SelectedItem = command?.HotkeyNumber is { } key && choices.Contains(key) ? key : NoHotkey;
+        NumpadHotkeyChoices.Fill(HotkeyComboBox,
+            Commands.Where(c => !ReferenceEquals(c, command) && c.HotkeyNumber.HasValue).Select(c => c.HotkeyNumber!.Value).Concat(_hotkeysUsedElsewhere),
+            command?.HotkeyNumber);
         StepsListBox.SelectedIndex = command?.Steps.Count > 0 ? 0 : -1;
         _loadingSelection = false;
     }

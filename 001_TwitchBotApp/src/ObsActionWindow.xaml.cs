@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using TwitchBotApp.Models;
+using TwitchBotApp.Utilities;
 
 namespace TwitchBotApp;
 
@@ -15,7 +16,6 @@ namespace TwitchBotApp;
 /// </summary>
 public partial class ObsActionWindow : UserControl, IAutoSaveView
 {
-    private const string NoHotkey = "None";
     private readonly HashSet<int> _hotkeysUsedByCommands;
     private readonly Func<Task<IReadOnlyList<string>>> _loadScenesAsync;
     private readonly Func<string?, Task<IReadOnlyList<string>>> _loadSceneSourcesAsync;
@@ -69,14 +69,9 @@ public partial class ObsActionWindow : UserControl, IAutoSaveView
         _loadingSelection = true;
         EditorGrid.DataContext = action;
         EditorGrid.IsEnabled = action is not null;
-        var taken = Actions.Where(a => !ReferenceEquals(a, action) && a.HotkeyNumber.HasValue)
-            .Select(a => a.HotkeyNumber!.Value)
-            .Concat(_hotkeysUsedByCommands)
-            .ToHashSet();
-        var choices = new List<object> { NoHotkey };
-        choices.AddRange(Enumerable.Range(0, 10).Where(n => !taken.Contains(n)).Cast<object>());
-        HotkeyComboBox.ItemsSource = choices;
-        HotkeyComboBox.SelectedItem = action?.HotkeyNumber is { } key && choices.Contains(key) ? key : NoHotkey;
+        NumpadHotkeyChoices.Fill(HotkeyComboBox,
+            Actions.Where(a => !ReferenceEquals(a, action) && a.HotkeyNumber.HasValue).Select(a => a.HotkeyNumber!.Value).Concat(_hotkeysUsedByCommands),
+            action?.HotkeyNumber);
         _loadingSelection = false;
     }
 

@@ -99,6 +99,15 @@ public class TwitchServiceTests
     }
 
     [Fact]
+    public async Task Channel_summary_is_read_from_twitchtracker_by_login()
+    {
+        var http = new FakeHttp((_, _) => (HttpStatusCode.OK, """{"rank":1200,"avg_viewers":35,"followers":12,"followers_total":900}"""));
+        var summary = await new TwitchTrackerService(http.Client()).GetChannelSummaryAsync(" SomeChannel ");
+        Assert.Equal((1200, 35, 12, 900), (summary!.Rank, summary.AverageViewers, summary.FollowersGained, summary.FollowersTotal));
+        Assert.Equal("https://twitchtracker.com/api/channels/summary/somechannel", http.Requests[0].Request.RequestUri!.ToString());
+    }
+
+    [Fact]
     public async Task Subscriptions_are_counted_per_tier_over_all_pages()
     {
         var http = new FakeHttp((req, _) => req.RequestUri!.Query.Contains("after=c2")
