@@ -346,6 +346,8 @@ public partial class MainWindow : Window
                 _shoutoutQueueState.Status = _shoutoutQueueState.Enabled ? "Idle" : "Disabled";
             });
             _shoutoutQueueLock.Release();
+            // An entry queued while this worker was finishing found the lock taken; start again for it.
+            await Dispatcher.InvokeAsync(ScheduleShoutoutQueueProcessing);
         }
     }
 

@@ -89,6 +89,8 @@ public class ChatAndEventTests
 
         await client.HandleMessageAsync(Notification("channel.channel_points_custom_reward_redemption.add",
             """{"id":"red-1","user_login":"alice","user_name":"Alice","user_input":"hi","reward":{"id":"rw-1"}}"""));
+        await client.HandleMessageAsync(Notification("channel.channel_points_custom_reward_redemption.add",
+            """{"id":"red-2","user_login":"bob","user_name":null,"reward":{"id":"rw-1"}}"""));
         await client.HandleMessageAsync(Notification("stream.online", """{"started_at":"2026-12-01T18:00:00Z"}"""));
         await client.HandleMessageAsync(Notification("stream.offline", "{}"));
         await client.HandleMessageAsync(Notification("channel.raid", """{"from_broadcaster_user_login":"raider","from_broadcaster_user_name":"Raider","viewers":42}"""));
@@ -100,9 +102,11 @@ public class ChatAndEventTests
         await client.HandleMessageAsync("""{"metadata":{"message_type":"session_keepalive"},"payload":{}}""");
         await client.HandleMessageAsync("not json");
 
-        Assert.Equal(9, seen.Count);
+        Assert.Equal(10, seen.Count);
         var redeem = (ChannelRewardRedeemedEventArgs)seen[0];
         Assert.Equal(("rw-1", "red-1", "Alice", "alice", "hi"), (redeem.RewardId, redeem.RedemptionId, redeem.UserDisplayName, redeem.UserLogin, redeem.Message));
+        Assert.Equal("bob", ((ChannelRewardRedeemedEventArgs)seen[1]).UserDisplayName); // null name: the login
+        seen.RemoveAt(1);
         Assert.Equal(("online", (DateTimeOffset?)new DateTimeOffset(2026, 12, 1, 18, 0, 0, TimeSpan.Zero)), seen[1]);
         Assert.Equal("offline", seen[2]);
         var raid = (RaidEventArgs)seen[3];

@@ -34,6 +34,8 @@ public class RulesTests
             Assert.InRange(int.Parse(renderer.Render("{random:3}", Context())), 1, 3);
             Assert.InRange(int.Parse(renderer.Render("{random:20-10}", Context())), 1, 100);
         }
+
+        Assert.InRange(long.Parse(renderer.Render("{random:1-2147483647}", Context())), 1, int.MaxValue);
     }
 
     [Fact]
@@ -91,7 +93,7 @@ public class RulesTests
     {
         var settings = new LinkModerationSettings
         {
-            WhitelistedUsers = ["Alice"],
+            WhitelistedUsers = ["@Alice"],
             WhitelistedRoleIds = ["crew"],
             WhitelistedTwitchRoles = [LinkModerationTwitchRole.Vip, LinkModerationTwitchRole.SubTier2]
         };

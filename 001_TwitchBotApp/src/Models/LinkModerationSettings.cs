@@ -51,7 +51,8 @@ public sealed class LinkModerationSettings
     };
 
     /// <summary>
-    /// Only the user list is checked here, ignoring case; roles are not considered.
+    /// Only the user list is checked here, ignoring case and a leading "@" or "#"; roles are not
+    /// considered.
     /// </summary>
     public bool IsWhitelisted(string username)
     {
@@ -61,6 +62,6 @@ public sealed class LinkModerationSettings
         }
 
         return WhitelistedUsers.Any(u =>
-            string.Equals(u, username, StringComparison.OrdinalIgnoreCase));
+            string.Equals(u?.Trim().TrimStart('@', '#'), username, StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -125,14 +125,14 @@ namespace TwitchBotApp.Services
                     int.TryParse(split[1], out var max) &&
                     min < max)
                 {
-                    // Adding 1 makes max inclusive, e.g. "10-20" can give 20; a max of
-                    // int.MaxValue overflows here.
-                    return _random.Next(min, max + 1).ToString(CultureInfo.InvariantCulture);
+                    // Adding 1 makes max inclusive, e.g. "10-20" can give 20; the 64-bit draw
+                    // keeps a max of int.MaxValue from overflowing.
+                    return _random.NextInt64(min, (long)max + 1).ToString(CultureInfo.InvariantCulture);
                 }
             }
             else if (int.TryParse(trimmed, out var single) && single > 1)
             {
-                return _random.Next(1, single + 1).ToString(CultureInfo.InvariantCulture);
+                return _random.NextInt64(1, (long)single + 1).ToString(CultureInfo.InvariantCulture);
             }
 
             return _random.Next(1, 101).ToString(CultureInfo.InvariantCulture);

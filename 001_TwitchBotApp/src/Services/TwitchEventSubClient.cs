@@ -244,7 +244,7 @@ public sealed class TwitchEventSubClient : IAsyncDisposable
             var rewardId = reward.GetProperty("id").GetString() ?? string.Empty;
             var userLogin = evt.TryGetProperty("user_login", out var loginElement) ? loginElement.GetString() : null;
             // Display name falls back to the login, and to "Viewer" when both are absent.
-            var userName = evt.TryGetProperty("user_name", out var nameElement) ? nameElement.GetString() : userLogin;
+            var userName = (evt.TryGetProperty("user_name", out var nameElement) ? nameElement.GetString() : null) ?? userLogin;
             var message = evt.TryGetProperty("user_input", out var inputElement)
                 ? inputElement.GetString() ?? string.Empty
                 : string.Empty;

@@ -71,7 +71,8 @@ namespace TwitchBotApp.Windows
                 return;
             }
 
-            if (!Uri.TryCreate(new Uri(_settings.ApiUrl), entry.DownloadUrl, out var downloadUri))
+            if (!Uri.TryCreate(_settings.ApiUrl, UriKind.Absolute, out var storeUri)
+                || !Uri.TryCreate(storeUri, entry.DownloadUrl, out var downloadUri))
             {
                 MessageBox.Show("The store entry has no valid download address.", "Plugin Store", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
