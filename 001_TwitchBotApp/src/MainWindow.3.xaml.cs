@@ -17,13 +17,11 @@ namespace TwitchBotApp;
 
 public partial class MainWindow : Window
 {
-    private async Task ShowSmartShoutoutPlacementTestAsync(SmartShoutoutSettings settings)
+    /// <summary>
+    /// The scene, source name and size a smart shoutout (or its placement test) is shown with.
+    /// </summary>
+    private async Task<(string SceneName, string SourceName, int Width, int Height)> ResolveSmartShoutoutTargetAsync(SmartShoutoutSettings settings)
     {
-        if (settings is null)
-        {
-            return;
-        }
-
         var sourceName = (settings.SourceName ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(sourceName))
         {
@@ -67,6 +65,17 @@ public partial class MainWindow : Window
             }
         }
 
+        return (sceneName, sourceName, width, height);
+    }
+
+    private async Task ShowSmartShoutoutPlacementTestAsync(SmartShoutoutSettings settings)
+    {
+        if (settings is null)
+        {
+            return;
+        }
+
+        var (sceneName, sourceName, width, height) = await ResolveSmartShoutoutTargetAsync(settings).ConfigureAwait(false);
         var htmlPath = EnsureSmartShoutoutPlacementTestFile();
         // Show and capture both build the test source name from the same suffix; changing it in
         // one place breaks the pairing, and capture would find no source.

@@ -139,34 +139,7 @@ public partial class MainWindow : Window
         var clip = candidates[_random.Next(candidates.Count)];
         _lastSmartShoutoutClipByLogin[login] = clip.Id;
 
-        var sourceName = (settings.SourceName ?? string.Empty).Trim();
-        if (string.IsNullOrWhiteSpace(sourceName))
-        {
-            throw new InvalidOperationException("Missing browser source name.");
-        }
-
-        var sceneName = (settings.SceneName ?? string.Empty).Trim();
-        if (settings.UseCurrentScene)
-        {
-            var currentScene = await _obsConnectionService.GetCurrentProgramSceneNameAsync(_obsSettings).ConfigureAwait(false);
-            if (!string.IsNullOrWhiteSpace(currentScene))
-            {
-                sceneName = currentScene.Trim();
-            }
-        }
-
-        if (string.IsNullOrWhiteSpace(sceneName))
-        {
-            throw new InvalidOperationException("Missing OBS scene name.");
-        }
-
-        var width = settings.Width <= 0 ? DefaultWheelWidth : settings.Width;
-        var height = settings.Height <= 0 ? DefaultWheelHeight : settings.Height;
-        if (settings.UseCanvasSize && await _obsConnectionService.GetVideoSettingsAsync(_obsSettings).ConfigureAwait(false) is { } video)
-        {
-            width = video.BaseWidth;
-            height = video.BaseHeight;
-        }
+        var (sceneName, sourceName, width, height) = await ResolveSmartShoutoutTargetAsync(settings).ConfigureAwait(false);
 
         await _smartShoutoutLock.WaitAsync().ConfigureAwait(false);
         try
