@@ -13,14 +13,8 @@ public sealed class TwitchClip
     [JsonPropertyName("id")]
     public string Id { get; set; } = string.Empty;
 
-    [JsonPropertyName("url")]
-    public string Url { get; set; } = string.Empty;
-
     [JsonPropertyName("embed_url")]
     public string EmbedUrl { get; set; } = string.Empty;
-
-    [JsonPropertyName("title")]
-    public string Title { get; set; } = string.Empty;
 
     [JsonPropertyName("duration")]
     public double Duration { get; set; }
