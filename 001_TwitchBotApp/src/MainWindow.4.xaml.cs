@@ -665,6 +665,24 @@ namespace TwitchBotApp
             }
 
             var username = string.IsNullOrWhiteSpace(raiderDisplayName) ? login : raiderDisplayName;
+            var linkSettings = _linkModerationSettings;
+            if (linkSettings.AutoPermitRaiders)
+            {
+                GrantLinkPermit(login, TimeSpan.FromMinutes(linkSettings.AutoPermitRaidersMinutes));
+            }
+
+            if (linkSettings.SendRaidWelcomeMessage && !string.IsNullOrWhiteSpace(linkSettings.RaidWelcomeMessage) && _chatClient is { } chatClient)
+            {
+                try
+                {
+                    await chatClient.SendMessageAsync(linkSettings.RaidWelcomeMessage.Replace("{raider}", username, StringComparison.OrdinalIgnoreCase)).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    await AddSystemChatMessageAsync($"Could not send the raid welcome: {ex.Message}").ConfigureAwait(false);
+                }
+            }
+
             _pluginTwitchEventFeed.PublishRaid(new PluginRaidEventArgs
             {
                 RaiderLogin = login,

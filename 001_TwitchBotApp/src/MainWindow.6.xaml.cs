@@ -767,8 +767,8 @@ namespace TwitchBotApp
 
             try
             {
-                // The wheel state is cleared in finally even when removing the source fails, so
-                // the app can show the wheel as gone while OBS still has it.
+                // Entries close and the wheel state is cleared in finally even when removing the
+                // source fails, so the app can show the wheel as gone while OBS still has it.
                 if (!string.IsNullOrWhiteSpace(_giveawayState.ActiveSourceName))
                 {
                     await _obsConnectionService.RemoveInputAsync(_giveawayState.ActiveSourceName, _obsSettings);
@@ -776,9 +776,7 @@ namespace TwitchBotApp
             }
             finally
             {
-                _giveawayState.WheelVisible = false;
-                _giveawayState.ActiveSourceName = null;
-                _giveawayState.ActiveSceneName = null;
+                _giveawayState.StopGiveaway();
                 _isEndingGiveaway = false;
             }
         }

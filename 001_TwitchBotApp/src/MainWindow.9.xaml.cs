@@ -124,6 +124,7 @@ public partial class MainWindow : Window
                             if (TryIncrementCountersForTemplate(template))
                             {
                                 incrementedCounters = true;
+                                context = context with { CustomCounters = _counterLookup };
                             }
 
                             await SendChatResponseAsync(template, context, chatClient).ConfigureAwait(false);

@@ -11,6 +11,9 @@ public sealed class FakeHttp(Func<HttpRequestMessage, string, (HttpStatusCode St
 {
     public List<(HttpRequestMessage Request, string Body)> Requests { get; } = [];
 
+    /// <summary>Headers added to every answer, as Helix adds its rate-limit headers.</summary>
+    public Dictionary<string, string> ResponseHeaders { get; } = [];
+
     public HttpClient Client() => new(this);
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
@@ -18,7 +21,10 @@ public sealed class FakeHttp(Func<HttpRequestMessage, string, (HttpStatusCode St
         var body = request.Content is null ? string.Empty : await request.Content.ReadAsStringAsync(cancellationToken);
         Requests.Add((request, body));
         var (status, answer) = route(request, body);
-        return new HttpResponseMessage(status) { Content = new StringContent(answer, Encoding.UTF8, "application/json") };
+        var response = new HttpResponseMessage(status) { Content = new StringContent(answer, Encoding.UTF8, "application/json") };
+        foreach (var (name, value) in ResponseHeaders)
+            response.Headers.TryAddWithoutValidation(name, value);
+        return response;
     }
 
     public static string Header(HttpRequestMessage request, string name) =>

@@ -56,12 +56,13 @@ public class TwitchServiceTests
     }
 
     [Fact]
-    public async Task Moderation_resolves_the_user_then_times_out_and_needs_configuring()
+    public async Task Moderation_resolves_the_user_times_out_shouts_out_and_needs_configuring()
     {
         var http = new FakeHttp((req, _) => req.RequestUri!.AbsolutePath switch
         {
             "/helix/users" => (HttpStatusCode.OK, req.RequestUri.Query == "?login=spammer" ? """{"data":[{"id":"u42","login":"spammer"}]}""" : """{"data":[]}"""),
             "/helix/moderation/moderators" => (HttpStatusCode.OK, """{"data":[]}"""),
+            "/helix/chat/shoutouts" => (HttpStatusCode.TooManyRequests, "{}"),
             _ => (HttpStatusCode.OK, "{}")
         });
         var service = new TwitchModerationService(http.Client());
@@ -80,6 +81,11 @@ public class TwitchServiceTests
         Assert.False(await service.IsModeratorAsync("spammer"));
         var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => service.AddVipAsync("nobody"));
         Assert.Contains("nobody", missing.Message);
+
+        // Ratelimit-Reset is the general Helix bucket, seconds away; the shoutout waits its own cooldown.
+        http.ResponseHeaders["Ratelimit-Reset"] = DateTimeOffset.UtcNow.AddSeconds(5).ToUnixTimeSeconds().ToString();
+        var shoutout = await service.SendShoutoutAsync("spammer");
+        Assert.Equal((false, true, TimeSpan.FromMinutes(2)), (shoutout.Success, shoutout.IsCooldown, shoutout.RetryAfter));
     }
 
     [Fact]

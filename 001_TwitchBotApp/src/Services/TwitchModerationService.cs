@@ -63,7 +63,7 @@ public sealed class TwitchModerationService(HttpClient httpClient)
 
     /// <summary>
     /// Sends a Helix shoutout from the channel to the user. Twitch's cooldown answer (429) comes
-    /// back as a cooldown result with the wait it names, other failures as a failed result.
+    /// back as a cooldown result of 2 minutes, other failures as a failed result.
     /// </summary>
     public async Task<TwitchShoutoutResult> SendShoutoutAsync(string login)
     {
@@ -79,12 +79,9 @@ public sealed class TwitchModerationService(HttpClient httpClient)
         var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
         if ((int)response.StatusCode == 429)
         {
-            // Ratelimit-Reset is the Unix time at which Twitch accepts the next shoutout.
-            var retryAfter = response.Headers.TryGetValues("Ratelimit-Reset", out var values)
-                             && long.TryParse(values.FirstOrDefault(), out var reset)
-                ? DateTimeOffset.FromUnixTimeSeconds(reset) - DateTimeOffset.UtcNow
-                : TimeSpan.FromMinutes(2);
-            return TwitchShoutoutResult.Cooldown(retryAfter > TimeSpan.Zero ? retryAfter : TimeSpan.FromSeconds(1), body);
+            // Twitch allows one shoutout every 2 minutes (60 for the same channel), so a 429 waits
+            // out the 2-minute shoutout cooldown.
+            return TwitchShoutoutResult.Cooldown(TimeSpan.FromMinutes(2), body);
         }
 
         return TwitchShoutoutResult.Failed($"Twitch shoutout failed ({(int)response.StatusCode}): {body}");
