@@ -409,7 +409,7 @@ namespace TwitchBotApp
         /// Overwrites the current configuration from a chosen backup file and then shuts the
         /// application down. Nothing is reloaded into the fields of this window, so the running
         /// session would keep the pre-restore state in memory and could save it back over the
-        /// restored files if it stayed open. Shutting down avoids that.
+        /// restored files if it stayed open. Shutting down without the closing save avoids that.
         /// </summary>
         private void RestoreBackup()
         {
@@ -449,6 +449,7 @@ namespace TwitchBotApp
                 // Reached only when the restore returned without throwing. A failed restore skips
                 // the shutdown and lands in the catch, so the app stays open on its in-memory
                 // settings.
+                _backupRestored = true;
                 Application.Current.Shutdown();
             }
             catch (Exception ex)

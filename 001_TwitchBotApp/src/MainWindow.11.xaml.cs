@@ -151,8 +151,9 @@ namespace TwitchBotApp
         /// </summary>
         private void MainWindow_Closing(object sender, CancelEventArgs e)
         {
-            // Guards against a second Closing event arriving while a save is still running.
-            if (_shutdownSaveInProgress)
+            // Guards against a second Closing event arriving while a save is still running; after a
+            // restore nothing is saved, so the restored files stay.
+            if (_shutdownSaveInProgress || _backupRestored)
             {
                 return;
             }

@@ -382,6 +382,7 @@ public partial class MainWindow : Window
             pluginChat,
             pluginTwitchSimulator,
             _pluginTwitchEventFeed);
+        _pluginManager.PluginLog += (_, entry) => TwitchDiagnosticsLog.Write($"[plugin {entry.PluginId}] {entry.Level}: {entry.Message}");
         // Overlay settings load before InitializeComponent so the controls can be synced right
         // after, and the ready flag is set last so change handlers raised during syncing do not
         // save half-loaded values.

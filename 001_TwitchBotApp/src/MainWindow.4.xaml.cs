@@ -561,6 +561,7 @@ namespace TwitchBotApp
                 UserDisplayName = username,
                 Tier = Math.Clamp(e.Tier, 1, 3)
             });
+            RefreshPlusProgramOnSubscriptionEvent();
         }
 
         private void EventSubClient_ChannelSubscriptionGifted(object? sender, SubscriptionGiftEventArgs e)
@@ -585,6 +586,7 @@ namespace TwitchBotApp
                 CumulativeTotal = e.CumulativeTotal,
                 IsAnonymous = e.IsAnonymous
             });
+            RefreshPlusProgramOnSubscriptionEvent();
         }
 
         private void EventSubClient_ChannelCheered(object? sender, CheerEventArgs e)

@@ -903,6 +903,17 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// In the "On events" mode a subscription or gift forces a refresh, run on the UI thread.
+    /// </summary>
+    private void RefreshPlusProgramOnSubscriptionEvent()
+    {
+        if (_twitchFeaturesSettings.PlusProgram is { Enabled: true, TrackingMode: PlusProgramTrackingMode.Event })
+        {
+            Dispatcher.InvokeAsync(() => RefreshPlusProgramAsync(force: true, allowWhenDisabled: false));
+        }
+    }
+
+    /// <summary>
     /// The semaphore lets only one refresh run at a time, so two refreshes cannot each upsert a
     /// snapshot and save settings at once. Release sits in finally, so every early return and every
     /// failure frees the lock. Every result carries a Clone of the settings, so callers do not hold
@@ -982,12 +993,19 @@ public partial class MainWindow : Window
                 // succeeded. A failure before this point leaves LastCalculatedAt unchanged, so the
                 // next call that is not forced tries again.
                 var rolling90 = ComputePlusProgramRollingPoints90Days(_channelId, todayUtc);
+                var previousPoints = settings.Rolling3moPoints ?? 0;
                 settings.LastSnapshot = snapshot;
                 settings.LastCalculatedAt = nowUtc;
                 settings.Rolling3moPoints = rolling90;
 
                 _twitchFeaturesSettings.PlusProgram = settings;
                 SaveTwitchFeatures();
+
+                // One notice when the rolling points cross the threshold, not on every refresh above it.
+                if (settings.NotifyThreshold is int threshold && rolling90 >= threshold && previousPoints < threshold)
+                {
+                    ChatClient_SystemMessage(this, $"Plus Program: {rolling90} points in the last 90 days, reaching your goal of {threshold}.");
+                }
 
                 return new Windows.PlusProgramRefreshResult
                 {

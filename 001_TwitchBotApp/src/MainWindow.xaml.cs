@@ -78,6 +78,7 @@ namespace TwitchBotApp
         private long _nextStreamAlertSequence;
         private long _videoPlaybackGeneration;
         private bool _shutdownSaveInProgress;
+        private bool _backupRestored;
         private DispatcherTimer _plusProgramRefreshTimer;
         private const string StreamAlertMediaBaseName = "stream-alert-media";
         private const string SmartShoutoutPlacementTestSuffix = " (DalbeRio Placement Test)";
