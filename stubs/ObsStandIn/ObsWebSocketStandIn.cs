@@ -1,7 +1,9 @@
 // STAND-IN: a small obs-websocket v5 server replacing OBS Studio for the tests. It is not OBS:
 // it speaks the protocol's handshake (Hello, Identify with optional password authentication,
-// Identified) and answers the requests ObsConnectionService sends for scenes, inputs and scene
-// items from in-memory state, on a local WebSocket (127.0.0.1, a free port).
+// Identified) and answers every request type ObsConnectionService sends (scenes, inputs, scene
+// items, audio, filters, media playback, video settings) from in-memory state, on a local
+// WebSocket (127.0.0.1, a free port). Nothing plays: a media input's state follows the actions it
+// is sent, and EndMedia stands for a file reaching its end.
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -14,9 +16,12 @@ namespace ObsStandIn;
 
 public sealed class ObsWebSocketStandIn : IDisposable
 {
-    private sealed record SceneItem(int Id, string SourceName)
+    private sealed class SceneItem(int id, string sourceName)
     {
+        public int Id { get; } = id;
+        public string SourceName { get; set; } = sourceName;
         public bool Enabled { get; set; } = true;
+        public bool Locked { get; set; }
         public JsonObject Transform { get; } = new()
         {
             ["positionX"] = 0.0, ["positionY"] = 0.0, ["rotation"] = 0.0, ["scaleX"] = 1.0, ["scaleY"] = 1.0,
@@ -26,11 +31,26 @@ public sealed class ObsWebSocketStandIn : IDisposable
         };
     }
 
-    private sealed record Input(string Kind, JsonObject Settings);
+    private sealed record Input(string Kind, JsonObject Settings)
+    {
+        public bool Muted { get; set; }
+        public double VolumeMul { get; set; } = 1.0;
+        public string MonitorType { get; set; } = "OBS_MONITORING_TYPE_NONE";
+        public string MediaState { get; set; } = "OBS_MEDIA_STATE_NONE";
+    }
+
+    private sealed record Filter(string Kind, JsonObject Settings)
+    {
+        public bool Enabled { get; set; } = true;
+    }
+
+    /// <summary>An input as a test reads it: its kind, a copy of its settings, audio and media state.</summary>
+    public sealed record InputState(string Kind, JsonObject Settings, bool Muted, double VolumeMul, string MonitorType, string MediaState);
 
     private readonly object _sync = new();
     private readonly Dictionary<string, List<SceneItem>> _scenes = new();
     private readonly Dictionary<string, Input> _inputs = new();
+    private readonly Dictionary<(string Source, string Filter), Filter> _filters = new();
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly CancellationTokenSource _stop = new();
     private readonly string? _password;
@@ -46,6 +66,9 @@ public sealed class ObsWebSocketStandIn : IDisposable
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
     public string CurrentProgramScene { get; private set; } = string.Empty;
+
+    /// <summary>Canvas (base) and output resolution that GetVideoSettings reports; set by the test.</summary>
+    public (int BaseWidth, int BaseHeight, int OutputWidth, int OutputHeight) VideoSettings { get; set; }
 
     /// <summary>Identify messages refused for a wrong password.</summary>
     public int RejectedIdentifies { get; private set; }
@@ -69,21 +92,38 @@ public sealed class ObsWebSocketStandIn : IDisposable
         }
     }
 
-    /// <summary>The input's kind and a copy of its settings, or null when it does not exist.</summary>
-    public (string Kind, JsonObject Settings)? FindInput(string inputName)
+    /// <summary>The input's state, or null when it does not exist.</summary>
+    public InputState? FindInput(string inputName)
     {
         lock (_sync)
-            return _inputs.TryGetValue(inputName, out var input) ? (input.Kind, (JsonObject)input.Settings.DeepClone()) : null;
+            return _inputs.TryGetValue(inputName, out var input)
+                ? new InputState(input.Kind, (JsonObject)input.Settings.DeepClone(), input.Muted, input.VolumeMul, input.MonitorType, input.MediaState)
+                : null;
     }
 
-    /// <summary>The scene item showing the source, with a copy of its transform, or null.</summary>
-    public (int Id, bool Enabled, JsonObject Transform)? FindSceneItem(string sceneName, string sourceName)
+    /// <summary>The scene item showing the source, with its index and a copy of its transform, or null.</summary>
+    public (int Id, int Index, bool Enabled, JsonObject Transform)? FindSceneItem(string sceneName, string sourceName)
     {
         lock (_sync)
         {
-            var item = _scenes.GetValueOrDefault(sceneName)?.FirstOrDefault(i => i.SourceName == sourceName);
-            return item is null ? null : (item.Id, item.Enabled, (JsonObject)item.Transform.DeepClone());
+            var items = _scenes.GetValueOrDefault(sceneName);
+            var item = items?.FirstOrDefault(i => i.SourceName == sourceName);
+            return item is null ? null : (item.Id, items!.IndexOf(item), item.Enabled, (JsonObject)item.Transform.DeepClone());
         }
+    }
+
+    /// <summary>Whether the source's filter is enabled, or null when it does not exist.</summary>
+    public bool? IsFilterEnabled(string sourceName, string filterName)
+    {
+        lock (_sync)
+            return _filters.GetValueOrDefault((sourceName, filterName))?.Enabled;
+    }
+
+    /// <summary>The media input's file reaches its end, as OBS reports after playing it.</summary>
+    public void EndMedia(string inputName)
+    {
+        lock (_sync)
+            _inputs[inputName].MediaState = "OBS_MEDIA_STATE_ENDED";
     }
 
     public void Dispose()
@@ -171,6 +211,8 @@ public sealed class ObsWebSocketStandIn : IDisposable
             string Str(string name) => r[name]?.GetValue<string>() ?? string.Empty;
             List<SceneItem>? Scene() => _scenes.GetValueOrDefault(Str("sceneName"));
             SceneItem? ItemById() => Scene()?.FirstOrDefault(i => i.Id == r["sceneItemId"]?.GetValue<int>());
+            Input? InputByName() => _inputs.GetValueOrDefault(Str("inputName"));
+            Filter? FilterByName() => _filters.GetValueOrDefault((Str("sourceName"), Str("filterName")));
 
             switch (type)
             {
@@ -213,6 +255,8 @@ public sealed class ObsWebSocketStandIn : IDisposable
                     if (!_inputs.Remove(Str("inputName"))) return Missing("input");
                     foreach (var items in _scenes.Values)
                         items.RemoveAll(i => i.SourceName == Str("inputName"));
+                    foreach (var key in _filters.Keys.Where(k => k.Source == Str("inputName")).ToList())
+                        _filters.Remove(key);
                     return Ok();
                 case "GetSceneItemId":
                 {
@@ -221,7 +265,9 @@ public sealed class ObsWebSocketStandIn : IDisposable
                 }
                 case "CreateSceneItem":
                 {
-                    if (Scene() is not { } scene || !_inputs.ContainsKey(Str("sourceName"))) return Missing("scene or source");
+                    // The source may be an input or another scene, nested as a scene item.
+                    if (Scene() is not { } scene || !_inputs.ContainsKey(Str("sourceName")) && !_scenes.ContainsKey(Str("sourceName")))
+                        return Missing("scene or source");
                     var item = new SceneItem(++_nextSceneItemId, Str("sourceName")) { Enabled = r["sceneItemEnabled"]?.GetValue<bool>() ?? true };
                     scene.Add(item);
                     return Ok(new JsonObject { ["sceneItemId"] = item.Id });
@@ -230,9 +276,9 @@ public sealed class ObsWebSocketStandIn : IDisposable
                     return Scene() is { } listed
                         ? Ok(new JsonObject
                         {
-                            ["sceneItems"] = new JsonArray(listed.Select(i => (JsonNode)new JsonObject
+                            ["sceneItems"] = new JsonArray(listed.Select((i, index) => (JsonNode)new JsonObject
                             {
-                                ["sceneItemId"] = i.Id, ["sourceName"] = i.SourceName, ["sceneItemEnabled"] = i.Enabled,
+                                ["sceneItemId"] = i.Id, ["sceneItemIndex"] = index, ["sourceName"] = i.SourceName, ["sceneItemEnabled"] = i.Enabled,
                                 ["inputKind"] = _inputs.GetValueOrDefault(i.SourceName)?.Kind, ["isGroup"] = false
                             }).ToArray())
                         })
@@ -248,6 +294,104 @@ public sealed class ObsWebSocketStandIn : IDisposable
                     foreach (var (key, value) in r["sceneItemTransform"] as JsonObject ?? [])
                         moved.Transform[key] = value?.DeepClone();
                     return Ok();
+                case "GetGroupSceneItemList":
+                    // Nothing the service sends creates a group, so no name is one.
+                    return Missing("group");
+                case "RemoveSceneItem":
+                    if (ItemById() is not { } removed) return Missing("scene item");
+                    Scene()!.Remove(removed);
+                    return Ok();
+                case "SetSceneItemIndex":
+                {
+                    if (ItemById() is not { } reordered) return Missing("scene item");
+                    var items = Scene()!;
+                    items.Remove(reordered);
+                    items.Insert(Math.Clamp(r["sceneItemIndex"]!.GetValue<int>(), 0, items.Count), reordered);
+                    return Ok();
+                }
+                case "GetSceneItemLocked":
+                    return ItemById() is { } locked ? Ok(new JsonObject { ["sceneItemLocked"] = locked.Locked }) : Missing("scene item");
+                case "SetSceneItemLocked":
+                    if (ItemById() is not { } locking) return Missing("scene item");
+                    locking.Locked = r["sceneItemLocked"]!.GetValue<bool>();
+                    return Ok();
+                case "GetInputList":
+                    return Ok(new JsonObject
+                    {
+                        ["inputs"] = new JsonArray(_inputs.Select(i => (JsonNode)new JsonObject { ["inputName"] = i.Key, ["inputKind"] = i.Value.Kind }).ToArray())
+                    });
+                case "SetInputName":
+                {
+                    if (!_inputs.Remove(Str("inputName"), out var renamed)) return Missing("input");
+                    if (!_inputs.TryAdd(Str("newInputName"), renamed))
+                    {
+                        _inputs[Str("inputName")] = renamed;
+                        return (false, 601, "A source by that name already exists.", null);
+                    }
+
+                    foreach (var item in _scenes.Values.SelectMany(items => items).Where(i => i.SourceName == Str("inputName")))
+                        item.SourceName = Str("newInputName");
+                    foreach (var key in _filters.Keys.Where(k => k.Source == Str("inputName")).ToList())
+                    {
+                        _filters.Remove(key, out var kept);
+                        _filters[(Str("newInputName"), key.Filter)] = kept!;
+                    }
+                    return Ok();
+                }
+                case "PressInputPropertiesButton":
+                    return InputByName() is null ? Missing("input") : Ok();
+                case "SetInputMute":
+                    if (InputByName() is not { } muting) return Missing("input");
+                    muting.Muted = r["inputMuted"]!.GetValue<bool>();
+                    return Ok();
+                case "SetInputVolume":
+                    // Either a multiplier or decibels, as obs-websocket takes them.
+                    if (InputByName() is not { } leveled) return Missing("input");
+                    leveled.VolumeMul = r["inputVolumeMul"]?.GetValue<double>() ?? Math.Pow(10, r["inputVolumeDb"]!.GetValue<double>() / 20);
+                    return Ok();
+                case "SetInputAudioMonitorType":
+                    if (InputByName() is not { } monitored) return Missing("input");
+                    monitored.MonitorType = Str("monitorType");
+                    return Ok();
+                case "TriggerMediaInputAction":
+                {
+                    if (InputByName() is not { } media) return Missing("input");
+                    media.MediaState = Str("mediaAction") switch
+                    {
+                        "OBS_WEBSOCKET_MEDIA_INPUT_ACTION_PLAY" or "OBS_WEBSOCKET_MEDIA_INPUT_ACTION_RESTART" => "OBS_MEDIA_STATE_PLAYING",
+                        "OBS_WEBSOCKET_MEDIA_INPUT_ACTION_PAUSE" => "OBS_MEDIA_STATE_PAUSED",
+                        "OBS_WEBSOCKET_MEDIA_INPUT_ACTION_STOP" => "OBS_MEDIA_STATE_STOPPED",
+                        _ => media.MediaState
+                    };
+                    return Ok();
+                }
+                case "GetMediaInputStatus":
+                    return InputByName() is { } status ? Ok(new JsonObject { ["mediaState"] = status.MediaState }) : Missing("input");
+                case "CreateSourceFilter":
+                    if (!_inputs.ContainsKey(Str("sourceName")) && !_scenes.ContainsKey(Str("sourceName"))) return Missing("source");
+                    return _filters.TryAdd((Str("sourceName"), Str("filterName")), new Filter(Str("filterKind"), r["filterSettings"]?.DeepClone() as JsonObject ?? []))
+                        ? Ok()
+                        : (false, 601, "A filter by that name already exists on the source.", null);
+                case "GetSourceFilter":
+                    return FilterByName() is { } filter
+                        ? Ok(new JsonObject { ["filterEnabled"] = filter.Enabled, ["filterKind"] = filter.Kind, ["filterSettings"] = filter.Settings.DeepClone() })
+                        : Missing("filter");
+                case "SetSourceFilterSettings":
+                    if (FilterByName() is not { } tuned) return Missing("filter");
+                    if (r["overlay"]?.GetValue<bool>() == false) tuned.Settings.Clear();
+                    foreach (var (key, value) in r["filterSettings"] as JsonObject ?? [])
+                        tuned.Settings[key] = value?.DeepClone();
+                    return Ok();
+                case "SetSourceFilterEnabled":
+                    if (FilterByName() is not { } toggled) return Missing("filter");
+                    toggled.Enabled = r["filterEnabled"]!.GetValue<bool>();
+                    return Ok();
+                case "GetVideoSettings":
+                    return Ok(new JsonObject
+                    {
+                        ["baseWidth"] = VideoSettings.BaseWidth, ["baseHeight"] = VideoSettings.BaseHeight,
+                        ["outputWidth"] = VideoSettings.OutputWidth, ["outputHeight"] = VideoSettings.OutputHeight
+                    });
                 default:
                     return (false, 204, $"Request type '{type}' is not handled by the stand-in.", null);
             }
