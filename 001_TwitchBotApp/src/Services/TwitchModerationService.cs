@@ -79,8 +79,8 @@ public sealed class TwitchModerationService(HttpClient httpClient)
         var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
         if ((int)response.StatusCode == 429)
         {
-            // Twitch allows one shoutout every 2 minutes (every 60 for the same channel), so a 429 waits
-            // out the 2-minute shoutout cooldown.
+            // Twitch allows one shoutout every 2 minutes (every 60 for the same channel), so a
+            // 429 waits out the 2-minute shoutout cooldown.
             return TwitchShoutoutResult.Cooldown(TimeSpan.FromMinutes(2), body);
         }
 
