@@ -372,16 +372,9 @@ public sealed class ObsConnectionService
             return false;
         }
 
-        using var client = await ConnectAndIdentifyAsync(settings, cancellationToken).ConfigureAwait(false);
-        if (client == null)
-        {
-            return false;
-        }
-
-        var requestData = new
-        {
-            inputName = asset.SourceName,
-            inputSettings = new
+        return await MergeInputSettingsAsync(
+            asset.SourceName,
+            new
             {
                 url = asset.GetResolvedUrl(),
                 width = asset.Width,
@@ -390,23 +383,9 @@ public sealed class ObsConnectionService
                 local_file = asset.UseLocalFile ? asset.PathOrUrl : null,
                 reroute_audio = asset.EnableAudio
             },
-            overlay = true
-        };
-
-        var response = await SendRequestAsync(client, "SetInputSettings", requestData, cancellationToken).ConfigureAwait(false);
-
-        await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "Update browser source settings", cancellationToken).ConfigureAwait(false);
-        if (response?.Success ?? false)
-        {
-            return true;
-        }
-
-        if (!string.IsNullOrWhiteSpace(response?.Error))
-        {
-            throw new InvalidOperationException(response.Error);
-        }
-
-        return false;
+            "Update browser source settings",
+            settings,
+            cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -423,36 +402,7 @@ public sealed class ObsConnectionService
             return false;
         }
 
-        using var client = await ConnectAndIdentifyAsync(settings, cancellationToken).ConfigureAwait(false);
-        if (client == null)
-        {
-            return false;
-        }
-
-        var requestData = new
-        {
-            inputName,
-            inputSettings = new
-            {
-                text = text ?? string.Empty
-            },
-            overlay = true
-        };
-
-        var response = await SendRequestAsync(client, "SetInputSettings", requestData, cancellationToken).ConfigureAwait(false);
-
-        await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "Set text input", cancellationToken).ConfigureAwait(false);
-        if (response?.Success ?? false)
-        {
-            return true;
-        }
-
-        if (!string.IsNullOrWhiteSpace(response?.Error))
-        {
-            throw new InvalidOperationException(response.Error);
-        }
-
-        return false;
+        return await MergeInputSettingsAsync(inputName, new { text = text ?? string.Empty }, "Set text input", settings, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -471,6 +421,20 @@ public sealed class ObsConnectionService
             return false;
         }
 
+        return await MergeInputSettingsAsync(inputName, new { width, height }, "Update browser source dimensions", settings, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Merges the given settings into the input (overlay = true) on its own connection. A
+    /// rejection with a comment throws InvalidOperationException; otherwise a failure returns false.
+    /// </summary>
+    private async Task<bool> MergeInputSettingsAsync(
+        string inputName,
+        object inputSettings,
+        string closeReason,
+        ObsSettings settings,
+        CancellationToken cancellationToken)
+    {
         using var client = await ConnectAndIdentifyAsync(settings, cancellationToken).ConfigureAwait(false);
         if (client == null)
         {
@@ -480,17 +444,13 @@ public sealed class ObsConnectionService
         var requestData = new
         {
             inputName,
-            inputSettings = new
-            {
-                width,
-                height
-            },
+            inputSettings,
             overlay = true
         };
 
         var response = await SendRequestAsync(client, "SetInputSettings", requestData, cancellationToken).ConfigureAwait(false);
 
-        await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "Update browser source dimensions", cancellationToken).ConfigureAwait(false);
+        await client.CloseAsync(WebSocketCloseStatus.NormalClosure, closeReason, cancellationToken).ConfigureAwait(false);
         if (response?.Success ?? false)
         {
             return true;
