@@ -213,6 +213,14 @@ public sealed class ObsWebSocketStandIn : IDisposable
             SceneItem? ItemById() => Scene()?.FirstOrDefault(i => i.Id == r["sceneItemId"]?.GetValue<int>());
             Input? InputByName() => _inputs.GetValueOrDefault(Str("inputName"));
             Filter? FilterByName() => _filters.GetValueOrDefault((Str("sourceName"), Str("filterName")));
+            // Copies the request's object field into the target; overlay = false empties the target first.
+            (bool, int, string?, JsonObject?) Merge(JsonObject target, string field)
+            {
+                if (r["overlay"]?.GetValue<bool>() == false) target.Clear();
+                foreach (var (key, value) in r[field] as JsonObject ?? [])
+                    target[key] = value?.DeepClone();
+                return Ok();
+            }
 
             switch (type)
             {
@@ -244,13 +252,7 @@ public sealed class ObsWebSocketStandIn : IDisposable
                     return Ok(new JsonObject { ["sceneItemId"] = item.Id });
                 }
                 case "SetInputSettings":
-                {
-                    if (!_inputs.TryGetValue(Str("inputName"), out var input)) return Missing("input");
-                    if (r["overlay"]?.GetValue<bool>() == false) input.Settings.Clear();
-                    foreach (var (key, value) in r["inputSettings"] as JsonObject ?? [])
-                        input.Settings[key] = value?.DeepClone();
-                    return Ok();
-                }
+                    return InputByName() is { } input ? Merge(input.Settings, "inputSettings") : Missing("input");
                 case "RemoveInput":
                     if (!_inputs.Remove(Str("inputName"))) return Missing("input");
                     foreach (var items in _scenes.Values)
@@ -290,10 +292,7 @@ public sealed class ObsWebSocketStandIn : IDisposable
                 case "GetSceneItemTransform":
                     return ItemById() is { } read ? Ok(new JsonObject { ["sceneItemTransform"] = read.Transform.DeepClone() }) : Missing("scene item");
                 case "SetSceneItemTransform":
-                    if (ItemById() is not { } moved) return Missing("scene item");
-                    foreach (var (key, value) in r["sceneItemTransform"] as JsonObject ?? [])
-                        moved.Transform[key] = value?.DeepClone();
-                    return Ok();
+                    return ItemById() is { } moved ? Merge(moved.Transform, "sceneItemTransform") : Missing("scene item");
                 case "GetGroupSceneItemList":
                     // Nothing the service sends creates a group, so no name is one.
                     return Missing("group");
@@ -377,11 +376,7 @@ public sealed class ObsWebSocketStandIn : IDisposable
                         ? Ok(new JsonObject { ["filterEnabled"] = filter.Enabled, ["filterKind"] = filter.Kind, ["filterSettings"] = filter.Settings.DeepClone() })
                         : Missing("filter");
                 case "SetSourceFilterSettings":
-                    if (FilterByName() is not { } tuned) return Missing("filter");
-                    if (r["overlay"]?.GetValue<bool>() == false) tuned.Settings.Clear();
-                    foreach (var (key, value) in r["filterSettings"] as JsonObject ?? [])
-                        tuned.Settings[key] = value?.DeepClone();
-                    return Ok();
+                    return FilterByName() is { } tuned ? Merge(tuned.Settings, "filterSettings") : Missing("filter");
                 case "SetSourceFilterEnabled":
                     if (FilterByName() is not { } toggled) return Missing("filter");
                     toggled.Enabled = r["filterEnabled"]!.GetValue<bool>();
