@@ -748,7 +748,7 @@ namespace TwitchBotApp
         /// <summary>
         /// Accepts an optional leading '#' and exactly six hex digits, and returns them in
         /// uppercase. For example, "18c3f8" becomes "#18C3F8". "#FFF" fails the length check, and
-        /// HexNumber rejects signs and spaces.
+        /// AllowHexSpecifier rejects signs and spaces.
         /// </summary>
         private static bool TryNormalizeColor(string raw, out string normalized)
         {
@@ -770,7 +770,7 @@ namespace TwitchBotApp
             }
 
             // Validate that the characters after '#' are hex digits.
-            if (!int.TryParse(value.AsSpan(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out _))
+            if (!int.TryParse(value.AsSpan(1), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out _))
             {
                 return false;
             }
@@ -1029,6 +1029,8 @@ namespace TwitchBotApp
             }
 
             CostTextBox.Text = baseCost.ToString(CultureInfo.CurrentCulture);
+            EnabledCheckBox.IsChecked = true;
+            RewardsListBox.Items.Refresh();
             RedeemsThisStreamTextBlock.Text = "0";
             ApplyActions();
         }
