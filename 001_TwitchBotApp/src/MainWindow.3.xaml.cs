@@ -853,9 +853,18 @@ public partial class MainWindow : Window
             sourceHeight = dimensions?.Height ?? 0;
         }
 
-        // Pick-a-card placement ignores bounds and always uses source size times scale.
-        var effectiveWidth = sourceWidth > 0 ? (int)Math.Round(sourceWidth * scaleX) : 0;
-        var effectiveHeight = sourceHeight > 0 ? (int)Math.Round(sourceHeight * scaleY) : 0;
+        // Pick-a-card placement uses bounds when a bounds type other than none is set and both
+        // bounds dimensions are positive; otherwise it uses source size times scale.
+        var boundsWidth = transform.BoundsWidth > 0 ? (int)Math.Round(transform.BoundsWidth) : 0;
+        var boundsHeight = transform.BoundsHeight > 0 ? (int)Math.Round(transform.BoundsHeight) : 0;
+        var boundsUsed = !string.Equals(
+                              transform.BoundsType,
+                              "OBS_BOUNDS_NONE",
+                              StringComparison.Ordinal) &&
+                         boundsWidth > 0 &&
+                         boundsHeight > 0;
+        var effectiveWidth = boundsUsed ? boundsWidth : sourceWidth > 0 ? (int)Math.Round(sourceWidth * scaleX) : 0;
+        var effectiveHeight = boundsUsed ? boundsHeight : sourceHeight > 0 ? (int)Math.Round(sourceHeight * scaleY) : 0;
 
         if (effectiveWidth > 0 && effectiveHeight > 0)
         {
