@@ -687,7 +687,7 @@ namespace TwitchBotApp
                 {
                     try
                     {
-                        var currentScene = await _obsConnectionService.GetCurrentProgramSceneNameAsync(_obsSettings).ConfigureAwait(false);
+                        var currentScene = await _obsConnectionService.GetCurrentProgramSceneNameAsync(_obsSettings);
                         if (!string.IsNullOrWhiteSpace(currentScene))
                         {
                             sceneName = currentScene.Trim();
@@ -729,8 +729,7 @@ namespace TwitchBotApp
                 };
 
                 // No ConfigureAwait(false) here, so the MessageBox and state updates that follow
-                // run back on the UI thread. The scene lookup above uses ConfigureAwait(false),
-                // though, so this depends on where that call resumed.
+                // run back on the UI thread. The scene lookup above also resumes on the UI thread.
                 var shown = await _obsConnectionService.ShowBrowserSourceAsync(wheelAsset, _obsSettings);
                 if (!shown)
                 {
