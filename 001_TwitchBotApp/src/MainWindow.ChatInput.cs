@@ -407,12 +407,16 @@ public partial class MainWindow
             var bitmap = new System.Windows.Media.Imaging.BitmapImage();
             bitmap.BeginInit();
             bitmap.UriSource = new Uri(url, UriKind.Absolute);
-            // OnLoad together with Freeze makes the bitmap immutable, so it can be shared across
-            // threads. Any failure, such as a malformed URI, just leaves the tile without an
-            // image.
+            // When the bitmap is already loaded, OnLoad together with Freeze makes it immutable,
+            // so it can be shared across threads. A bitmap still downloading stays unfrozen and
+            // fills in when it arrives. Any failure, such as a malformed URI, just leaves the tile
+            // without an image.
             bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
             bitmap.EndInit();
-            bitmap.Freeze();
+            if (!bitmap.IsDownloading)
+            {
+                bitmap.Freeze();
+            }
             return bitmap;
         }
         catch
