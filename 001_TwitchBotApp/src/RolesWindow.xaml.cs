@@ -164,6 +164,7 @@ namespace TwitchBotApp
                 return;
             }
 
+            var role = _selectedRole;
             var raw = UserLoginTextBox.Text;
             var normalized = NormalizeLogin(raw);
             if (string.IsNullOrWhiteSpace(normalized))
@@ -215,7 +216,7 @@ namespace TwitchBotApp
                 resolved.DisplayName = resolved.Login;
             }
 
-            _selectedRole.Members.Add(resolved);
+            role.Members.Add(resolved);
             RolesListBox.Items.Refresh();
             UserLoginTextBox.Clear();
             // Every member change is saved immediately, without waiting for the Save button.
@@ -279,9 +280,13 @@ namespace TwitchBotApp
                     }
                 }
 
-                // A new collection replaces the old one, so MembersListBox may still show the
-                // previous collection until the selection changes.
+                // A new collection replaces the old one, so MembersListBox is rebound to it when
+                // this role is the selected one.
                 role.Members = new ObservableCollection<RoleMember>(deduped);
+                if (ReferenceEquals(role, _selectedRole))
+                {
+                    MembersListBox.ItemsSource = role.Members;
+                }
             }
 
             // Names are compared ignoring case, so "Mods" and "mods" count as duplicates.
