@@ -198,6 +198,7 @@ namespace TwitchBotApp.Services
             }
 
             string? rollbackDir = null;
+            var createdTarget = false;
             // Second precision, e.g. "20240131_142500"; a folder left from a restore in the same
             // second is deleted and replaced.
             var timestamp = DateTimeOffset.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
@@ -207,16 +208,17 @@ namespace TwitchBotApp.Services
             {
                 if (Directory.Exists(targetDataDir))
                 {
-                    rollbackDir = applicationDataDir;
-                    if (Directory.Exists(rollbackDir))
+                    if (Directory.Exists(applicationDataDir))
                     {
-                        Directory.Delete(rollbackDir, recursive: true);
+                        Directory.Delete(applicationDataDir, recursive: true);
                     }
 
-                    Directory.Move(targetDataDir, rollbackDir);
+                    Directory.Move(targetDataDir, applicationDataDir);
+                    rollbackDir = applicationDataDir;
                 }
 
                 Directory.CreateDirectory(targetDataDir);
+                createdTarget = true;
                 CopyDirectory(extractedDirectory, targetDataDir);
             }
             catch
@@ -226,7 +228,7 @@ namespace TwitchBotApp.Services
                 {
                     // Deletes the partly copied target before moving the old folder back, since
                     // Directory.Move fails when the destination exists.
-                    if (Directory.Exists(targetDataDir))
+                    if (createdTarget && Directory.Exists(targetDataDir))
                     {
                         Directory.Delete(targetDataDir, recursive: true);
                     }
