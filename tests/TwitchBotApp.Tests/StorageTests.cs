@@ -29,7 +29,14 @@ public class StorageTests
         // An empty step list is rebuilt from the legacy Response and SoundId.
         Assert.Equal([CommandStepType.Response, CommandStepType.Sound], loaded[0].Steps.Select(s => s.StepType));
         Assert.Equal("Hello {user}", loaded[0].Steps[0].Response);
-        Assert.True(File.Exists(Path.Combine(data.Root, "config", "DalbeRio", "profiles", "p1", "commands.json")));
+        var path = Path.Combine(data.Root, "config", "DalbeRio", "profiles", "p1", "commands.json");
+        Assert.True(File.Exists(path));
+
+        // An unreadable file is kept as a copy, so the next save does not lose it.
+        File.WriteAllText(path, "[{ cut short");
+        Assert.Empty(storage.Load());
+        storage.Save([]);
+        Assert.Equal("[{ cut short", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path)!, "commands.json.*.bak"))));
     }
 
     [Fact]

@@ -53,6 +53,21 @@ internal static class AppStoragePaths
         return Path.Combine(GetProfileDirectory(profileId), fileName);
     }
 
+    /// <summary>
+    /// Copies a data file that could not be read to "name.yyyyMMddHHmmss.bak" beside it, so a
+    /// later save does not replace the only copy. A failed copy is ignored.
+    /// </summary>
+    public static void KeepUnreadableCopy(string filePath)
+    {
+        try
+        {
+            File.Copy(filePath, $"{filePath}.{DateTime.Now:yyyyMMddHHmmss}.bak", overwrite: false);
+        }
+        catch
+        {
+        }
+    }
+
     public static string GetSoundsDirectory()
     {
         var dir = Path.Combine(GetDataDirectory(), "sounds");

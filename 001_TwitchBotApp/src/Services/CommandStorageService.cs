@@ -76,6 +76,7 @@ namespace TwitchBotApp.Services
             }
             catch
             {
+                AppStoragePaths.KeepUnreadableCopy(_filePath);
                 return new List<CustomCommand>();
             }
         }
