@@ -119,6 +119,13 @@ public sealed class ObsWebSocketStandIn : IDisposable
             return _filters.GetValueOrDefault((sourceName, filterName))?.Enabled;
     }
 
+    /// <summary>A copy of the filter's settings, or null when it does not exist.</summary>
+    public JsonObject? FilterSettings(string sourceName, string filterName)
+    {
+        lock (_sync)
+            return _filters.GetValueOrDefault((sourceName, filterName))?.Settings.DeepClone() as JsonObject;
+    }
+
     /// <summary>The media input's file reaches its end, as OBS reports after playing it.</summary>
     public void EndMedia(string inputName)
     {

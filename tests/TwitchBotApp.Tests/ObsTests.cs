@@ -98,6 +98,9 @@ public class ObsTests
         Assert.False(await service.ExecuteActionAsync(toggle, settings)); // no such filter yet
         Assert.True(await service.ApplyAudioLevelingFiltersAsync("Mic", settings));
         Assert.True(obs.IsFilterEnabled("Mic", "DalbeRio Leveler (Limiter)"));
+        // The filters are created empty, so the tuning values are written, not only replaced.
+        Assert.Equal(4d, obs.FilterSettings("Mic", "DalbeRio Leveler (Compressor)")!["ratio"]!.GetValue<double>());
+        Assert.Equal(-12d, obs.FilterSettings("Mic", "DalbeRio Leveler (Limiter)")!["threshold"]!.GetValue<double>());
         Assert.True(await service.ExecuteActionAsync(toggle, settings));
         Assert.False(obs.IsFilterEnabled("Mic", "DalbeRio Leveler (Limiter)"));
     }

@@ -1471,9 +1471,9 @@ public sealed class ObsConnectionService
     }
 
     /// <summary>
-    /// Reads the filter's current settings and overwrites only the keys they already contain. Both
-    /// key spellings (attack_time/attack, release_time/release, output_gain/gain) are listed, so
-    /// whichever the filter reports is set. Keys absent from the read settings are never added.
+    /// Reads the filter's current settings, always sets ratio, threshold, attack_time, release_time
+    /// and output_gain, and overwrites the alternate spellings (attack, release, gain) only where
+    /// the filter already reports them.
     /// Values: ratio 4, threshold -24, attack 6, release 80, gain 12.
     /// </summary>
     private async Task<bool> ConfigureCompressorAsync(
@@ -1488,11 +1488,11 @@ public sealed class ObsConnectionService
             return false;
         }
 
-        SetIfPresent(current, "ratio", 4d);
-        SetIfPresent(current, "threshold", -24d);
-        SetIfPresent(current, "attack_time", 6d);
-        SetIfPresent(current, "release_time", 80d);
-        SetIfPresent(current, "output_gain", 12d);
+        current["ratio"] = 4d;
+        current["threshold"] = -24d;
+        current["attack_time"] = 6d;
+        current["release_time"] = 80d;
+        current["output_gain"] = 12d;
 
         SetIfPresent(current, "attack", 6d);
         SetIfPresent(current, "release", 80d);
@@ -1502,8 +1502,8 @@ public sealed class ObsConnectionService
     }
 
     /// <summary>
-    /// Same read-modify-write as the compressor: threshold -12 and release 60 under either release
-    /// key, only where the key already exists.
+    /// Same read-modify-write as the compressor: threshold -12 and release_time 60 are always set,
+    /// and release 60 only where that key already exists.
     /// </summary>
     private async Task<bool> ConfigureLimiterAsync(
         ClientWebSocket client,
@@ -1517,15 +1517,15 @@ public sealed class ObsConnectionService
             return false;
         }
 
-        SetIfPresent(current, "threshold", -12d);
-        SetIfPresent(current, "release_time", 60d);
+        current["threshold"] = -12d;
+        current["release_time"] = 60d;
         SetIfPresent(current, "release", 60d);
         return await SetSourceFilterSettingsAsync(client, sourceName, filterName, current, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
     /// Null means the GetSourceFilter request failed. A response without an object filterSettings
-    /// yields an empty dictionary, so the later write sends no changes but still enables the
+    /// yields an empty dictionary, so the later write sends only the tuning values and enables the
     /// filter.
     /// </summary>
     private async Task<Dictionary<string, object?>?> GetSourceFilterSettingsAsync(
