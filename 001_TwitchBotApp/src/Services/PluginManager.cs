@@ -685,12 +685,25 @@ namespace TwitchBotApp.Services
                 var commands = new PluginCommandRegistry(plugin.Id, _commandRouter);
                 var context = new PluginContext(plugin.ToInfo(), plugin.Directory, cancellation.Token, logger, nav, _obs, _obsAudio, _hotkeys, commands, _predictions, _commandsAdmin, _profileSync, _chat, _twitchEvents, _twitchEventFeed);
 
-                instance.Initialize(context);
-                instance.Start();
+                try
+                {
+                    instance.Initialize(context);
+                    instance.Start();
+                }
+                catch
+                {
+                    cancellation.Cancel();
+                    nav.DisposeAll();
+                    commands.DisposeAll();
+                    try { instance.Dispose(); } catch { }
+                    cancellation.Dispose();
+                    alc.Unload();
+                    throw;
+                }
 
                 // The runtime is attached only after Initialize and Start both succeed; if either
-                // throws, the plugin stays unloaded, although pages or commands it registered
-                // before throwing are not removed here.
+                // throws, the plugin stays unloaded, and pages or commands it registered before
+                // throwing are removed above.
                 plugin.AttachRuntime(new PluginRuntime(alc, instance, cancellation, nav, commands));
                 await Application.Current.Dispatcher.InvokeAsync(() => plugin.Status = "Enabled");
                 await Application.Current.Dispatcher.InvokeAsync(() => plugin.LastError = null);
