@@ -127,6 +127,23 @@ public class StorageTests
     }
 
     [Fact]
+    public void Plus_program_snapshots_keep_one_record_a_day_and_a_corrupt_file_is_not_overwritten()
+    {
+        using var data = new DataFolder();
+        var storage = new PlusProgramSnapshotStorage();
+        storage.UseProfile("p1");
+        var day = new DateOnly(2026, 3, 1);
+        storage.Upsert(new PlusProgramDailySnapshot { BroadcasterId = "b1", Date = day, Snapshot = new PlusProgramTierSnapshot { Tier1 = 1 } });
+        storage.Upsert(new PlusProgramDailySnapshot { BroadcasterId = "B1", Date = day, Snapshot = new PlusProgramTierSnapshot { Tier1 = 2 } });
+        Assert.Equal(2, Assert.Single(storage.LoadForBroadcaster("b1")).Snapshot.Tier1);
+
+        var path = AppStoragePaths.GetProfileFile("p1", "plusprogram-snapshots.json");
+        File.WriteAllText(path, "[{ cut short");
+        Assert.ThrowsAny<Exception>(() => storage.Upsert(new PlusProgramDailySnapshot { BroadcasterId = "b1", Date = day.AddDays(1) }));
+        Assert.Equal("[{ cut short", File.ReadAllText(path));
+    }
+
+    [Fact]
     public void Backup_round_trips_and_a_path_escaping_entry_is_refused()
     {
         using var data = new DataFolder();

@@ -45,20 +45,25 @@ public sealed class PlusProgramSnapshotStorage
 
     public List<PlusProgramDailySnapshot> Load()
     {
-        if (!File.Exists(_filePath))
-            return new List<PlusProgramDailySnapshot>();
-
-        // A corrupt or unreadable file gives an empty list, and the next Upsert will overwrite
-        // that file with only the new record.
+        // A corrupt or unreadable file gives an empty list here; Upsert reads the file strictly
+        // instead, so it never overwrites that file with only the new record.
         try
         {
-            var json = File.ReadAllText(_filePath);
-            return JsonSerializer.Deserialize<List<PlusProgramDailySnapshot>>(json, _options) ?? new List<PlusProgramDailySnapshot>();
+            return LoadOrThrow();
         }
         catch
         {
             return new List<PlusProgramDailySnapshot>();
         }
+    }
+
+    private List<PlusProgramDailySnapshot> LoadOrThrow()
+    {
+        if (!File.Exists(_filePath))
+            return new List<PlusProgramDailySnapshot>();
+
+        var json = File.ReadAllText(_filePath);
+        return JsonSerializer.Deserialize<List<PlusProgramDailySnapshot>>(json, _options) ?? new List<PlusProgramDailySnapshot>();
     }
 
     public void Save(IEnumerable<PlusProgramDailySnapshot> snapshots)
@@ -76,7 +81,7 @@ public sealed class PlusProgramSnapshotStorage
 
         // This is read-modify-write of the whole file with no locking, so two writers running at
         // once can lose one another's records.
-        var all = Load();
+        var all = LoadOrThrow();
         // A record's key is its broadcaster id, ignoring case, together with its date; there is at
         // most one per pair.
         var idx = all.FindIndex(s =>
