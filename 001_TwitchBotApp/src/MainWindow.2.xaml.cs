@@ -495,6 +495,7 @@ public partial class MainWindow : Window
         _eventSubClient.HypeTrainBegin += EventSubClient_HypeTrain;
         _eventSubClient.HypeTrainProgress += EventSubClient_HypeTrain;
         _eventSubClient.HypeTrainEnd += EventSubClient_HypeTrainEnded;
+        _eventSubClient.SubscriptionFailed += (_, ex) => NotifyRedeemMessage("Channel redeems unavailable (" + ex.Message + ").");
         _twitchEventBus.ChatMessageReceived += ChatClient_MessageReceived;
         _twitchEventBus.ChannelPointsRedeemed += EventBus_ChannelPointsRedeemed;
         _updateService = new UpdateService(_httpClient);

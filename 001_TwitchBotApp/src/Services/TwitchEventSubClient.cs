@@ -40,6 +40,7 @@ public sealed class TwitchEventSubClient : IAsyncDisposable
     public event EventHandler<HypeTrainEventArgs>? HypeTrainBegin;
     public event EventHandler<HypeTrainEventArgs>? HypeTrainProgress;
     public event EventHandler<HypeTrainEventArgs>? HypeTrainEnd;
+    public event EventHandler<Exception>? SubscriptionFailed;
 
     /// <summary>
     /// Credentials are stored before the old connection is torn down, so the welcome handler of the
@@ -154,8 +155,8 @@ public sealed class TwitchEventSubClient : IAsyncDisposable
                     {
                         _sessionId = sessionIdElement.GetString();
                         // Fire-and-forget so the receive loop keeps reading while the Helix calls
-                        // run; an exception from it is never observed.
-                        _ = SubscribeToDefaultEventsAsync();
+                        // run; an exception from it is raised through SubscriptionFailed.
+                        _ = SubscribeToDefaultEventsObservedAsync();
                     }
                     break;
                 case "session_reconnect":
@@ -642,6 +643,18 @@ public sealed class TwitchEventSubClient : IAsyncDisposable
         catch (Exception)
         {
             // hype train subscriptions are optional
+        }
+    }
+
+    private async Task SubscribeToDefaultEventsObservedAsync()
+    {
+        try
+        {
+            await SubscribeToDefaultEventsAsync().ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            SubscriptionFailed?.Invoke(this, ex);
         }
     }
 
