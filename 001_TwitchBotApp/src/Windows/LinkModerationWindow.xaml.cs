@@ -259,6 +259,8 @@ namespace TwitchBotApp.Windows
                     Name = index < _settings.WhitelistedRoleNames.Count ? _settings.WhitelistedRoleNames[index] : null
                 })
                 .Where(x => !string.IsNullOrWhiteSpace(x.Id))
+                .GroupBy(x => x.Id, StringComparer.OrdinalIgnoreCase)
+                .Select(g => g.First())
                 .ToDictionary(x => x.Id, x => string.IsNullOrWhiteSpace(x.Name) ? "(missing role)" : x.Name!.Trim(), StringComparer.OrdinalIgnoreCase);
 
             // Each id appears once, compared ignoring case, in saved order.
