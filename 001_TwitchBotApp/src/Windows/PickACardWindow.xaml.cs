@@ -275,7 +275,7 @@ namespace TwitchBotApp.Windows
 
             // Six hex digits can hold at most 0xFFFFFF, so this parse can't overflow. It only
             // rejects characters that aren't hex.
-            if (!int.TryParse(value[1..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out _))
+            if (!int.TryParse(value[1..], NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out _))
             {
                 return false;
             }
