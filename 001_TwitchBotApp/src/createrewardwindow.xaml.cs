@@ -133,11 +133,10 @@ namespace TwitchBotApp
                 return false;
             }
 
-            // Accepts a sign like "#-12345", since HexNumber permits no sign but the length check
-            // alone would not stop non-hex text; TryParse rejects any non-hex digit, so "#12G456"
-            // fails.
+            // AllowHexSpecifier permits no sign or space, so "#-12345" and "# 12345" fail, and
+            // TryParse rejects any non-hex digit, so "#12G456" fails too.
             var hex = candidate[1..];
-            if (!int.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out _))
+            if (!int.TryParse(hex, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out _))
             {
                 return false;
             }
