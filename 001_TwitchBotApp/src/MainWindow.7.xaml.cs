@@ -726,9 +726,9 @@ public partial class MainWindow
             return false;
         }
 
-        // Hex parsing rejects non-hex characters in the six digits. NumberStyles.HexNumber does
-        // not accept a sign, so "#-12345" fails.
-        if (!int.TryParse(value.AsSpan(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out _))
+        // Hex parsing rejects non-hex characters in the six digits. AllowHexSpecifier accepts no
+        // sign or space, so "#-12345" and "# 12345" fail.
+        if (!int.TryParse(value.AsSpan(1), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out _))
         {
             return false;
         }
