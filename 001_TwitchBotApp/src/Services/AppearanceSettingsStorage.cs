@@ -30,6 +30,7 @@ public sealed class AppearanceSettingsStorage
         }
         catch
         {
+            AppStoragePaths.KeepUnreadableCopy(_filePath);
             return new AppearanceSettings();
         }
     }

@@ -28,6 +28,7 @@ namespace TwitchBotApp.Services
             }
             catch
             {
+                AppStoragePaths.KeepUnreadableCopy(_filePath);
                 return new BannedWordsSettings();
             }
         }

@@ -53,6 +53,7 @@ namespace TwitchBotApp.Services
             }
             catch
             {
+                AppStoragePaths.KeepUnreadableCopy(_filePath);
                 return new List<BrowserSourceAsset>();
             }
         }

@@ -51,6 +51,7 @@ namespace TwitchBotApp.Services
             }
             catch
             {
+                AppStoragePaths.KeepUnreadableCopy(_filePath);
                 return new List<ChannelRewardAction>();
             }
         }

@@ -29,6 +29,7 @@ namespace TwitchBotApp.Services
             }
             catch
             {
+                AppStoragePaths.KeepUnreadableCopy(_filePath);
                 return new ChatOverlaySettings();
             }
         }

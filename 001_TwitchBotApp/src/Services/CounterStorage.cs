@@ -45,6 +45,7 @@ public sealed class CounterStorage
         }
         catch
         {
+            AppStoragePaths.KeepUnreadableCopy(_filePath);
             return new List<CounterDefinition>();
         }
     }

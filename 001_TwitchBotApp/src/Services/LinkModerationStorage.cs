@@ -29,6 +29,7 @@ public sealed class LinkModerationStorage
         }
         catch
         {
+            AppStoragePaths.KeepUnreadableCopy(_filePath);
             return new LinkModerationSettings();
         }
     }

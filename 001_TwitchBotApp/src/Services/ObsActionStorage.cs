@@ -40,8 +40,7 @@ public sealed class ObsActionStorage
             return new List<ObsAction>();
         }
 
-        // Any read or parse failure yields an empty list, so a corrupt file is silently treated as
-        // having no actions.
+        // Any read or parse failure yields an empty list; a corrupt file is kept as a copy first.
         try
         {
             var json = File.ReadAllText(_filePath);
@@ -49,6 +48,7 @@ public sealed class ObsActionStorage
         }
         catch
         {
+            AppStoragePaths.KeepUnreadableCopy(_filePath);
             return new List<ObsAction>();
         }
     }

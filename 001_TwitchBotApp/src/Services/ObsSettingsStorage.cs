@@ -42,7 +42,7 @@ namespace TwitchBotApp.Services
             {
                 var json = File.ReadAllText(_filePath);
                 // Any parse or decrypt failure falls through to the catch and returns defaults, so
-                // a corrupt file silently resets every field.
+                // a corrupt file resets every field after a copy of it is kept.
                 var payload = JsonSerializer.Deserialize<ObsSettingsPayload>(json) ?? new ObsSettingsPayload();
                 return new ObsSettings
                 {
@@ -53,6 +53,7 @@ namespace TwitchBotApp.Services
             }
             catch
             {
+                AppStoragePaths.KeepUnreadableCopy(_filePath);
                 return new ObsSettings();
             }
         }

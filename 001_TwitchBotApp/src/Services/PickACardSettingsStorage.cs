@@ -41,6 +41,7 @@ namespace TwitchBotApp.Services
             }
             catch
             {
+                AppStoragePaths.KeepUnreadableCopy(_path);
                 return new PickACardSettings();
             }
         }

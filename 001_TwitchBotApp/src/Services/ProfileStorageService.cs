@@ -57,7 +57,8 @@ public sealed class ProfileStorageService
         }
         catch
         {
-            // A corrupt file is overwritten with defaults, which loses every profile it held.
+            // A corrupt file is kept as a copy, then overwritten with defaults.
+            AppStoragePaths.KeepUnreadableCopy(_configPath);
             var defaults = CreateDefaultConfiguration();
             Save(defaults);
             return defaults;

@@ -43,6 +43,7 @@ public sealed class RoleStorage
         }
         catch
         {
+            AppStoragePaths.KeepUnreadableCopy(_filePath);
             return new List<RoleDefinition>();
         }
     }

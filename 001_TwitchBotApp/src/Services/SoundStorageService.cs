@@ -59,6 +59,7 @@ public sealed class SoundStorageService
         }
         catch
         {
+            AppStoragePaths.KeepUnreadableCopy(_filePath);
             return new List<SoundAsset>();
         }
     }

@@ -42,8 +42,8 @@ public sealed class TwitchFeaturesStorage
     }
 
     /// <summary>
-    /// A missing, unreadable or invalid file yields default settings, so a corrupt file is silently
-    /// replaced on the next Save.
+    /// A missing, unreadable or invalid file yields default settings; a corrupt file is kept as a
+    /// copy before the next Save replaces it.
     /// </summary>
     public TwitchFeaturesSettings Load()
     {
@@ -59,6 +59,7 @@ public sealed class TwitchFeaturesStorage
         }
         catch
         {
+            AppStoragePaths.KeepUnreadableCopy(_filePath);
             return new TwitchFeaturesSettings();
         }
     }

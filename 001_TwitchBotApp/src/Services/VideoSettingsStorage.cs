@@ -32,6 +32,7 @@ public sealed class VideoSettingsStorage
         }
         catch
         {
+            AppStoragePaths.KeepUnreadableCopy(_filePath);
             return new VideoSettings();
         }
     }

@@ -55,6 +55,7 @@ public sealed class VideoStorageService
         }
         catch
         {
+            AppStoragePaths.KeepUnreadableCopy(_filePath);
             return new List<VideoAsset>();
         }
     }

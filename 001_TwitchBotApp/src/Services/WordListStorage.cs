@@ -36,6 +36,7 @@ public sealed class WordListStorage
         }
         catch
         {
+            AppStoragePaths.KeepUnreadableCopy(_filePath);
             return new List<WordListDefinition>();
         }
     }
