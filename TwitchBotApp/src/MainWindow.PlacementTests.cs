@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         var htmlPath = EnsureSmartShoutoutPlacementTestFile();
         // Show and capture both build the test source name from the same suffix; changing it in
         // one place breaks the pairing, and capture would find no source.
-        var testSourceName = sourceName + " (DalbeRio Placement Test)";
+        var testSourceName = sourceName + SmartShoutoutPlacementTestSuffix;
         var asset = new BrowserSourceAsset
         {
             SceneName = sceneName,
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
         {
             return null;
         }
-        var testSourceName = sourceName + " (DalbeRio Placement Test)";
+        var testSourceName = sourceName + SmartShoutoutPlacementTestSuffix;
         var transform = await _obsConnectionService
             .GetSceneItemTransformAsync(sceneName, testSourceName, _obsSettings)
             .ConfigureAwait(false);
@@ -385,7 +385,7 @@ public partial class MainWindow : Window
             throw new InvalidOperationException("Missing OBS scene name.");
         }
 
-        var testSourceName = sourceName + " (DalbeRio Placement Test)";
+        var testSourceName = sourceName + VideoPlacementTestSuffix;
         var ok = await _obsConnectionService
             .PlayMediaSourceAsync(sceneName, testSourceName, path, _obsSettings, true, true)
             .ConfigureAwait(false);
@@ -481,7 +481,7 @@ public partial class MainWindow : Window
             return null;
         }
 
-        var testSourceName = sourceName + " (DalbeRio Placement Test)";
+        var testSourceName = sourceName + VideoPlacementTestSuffix;
         // The scene item id is looked up first and then used to read the transform; without an id,
         // nothing is captured.
         var sceneItemId = await _obsConnectionService
@@ -714,7 +714,7 @@ public partial class MainWindow : Window
         var height = snapshot.Height <= 0 ? DefaultWheelHeight : snapshot.Height;
 
         var htmlPath = EnsurePickACardPlacementTestFile();
-        var testSourceName = sourceName + " (DalbeRio Placement Test)";
+        var testSourceName = sourceName + PickACardPlacementTestSuffix;
         var asset = new BrowserSourceAsset
         {
             SceneName = sceneName,
@@ -821,7 +821,7 @@ public partial class MainWindow : Window
         {
             return null;
         }
-        var testSourceName = sourceName + " (DalbeRio Placement Test)";
+        var testSourceName = sourceName + PickACardPlacementTestSuffix;
         var transform = await _obsConnectionService
             .GetSceneItemTransformAsync(sceneName, testSourceName, _obsSettings)
             .ConfigureAwait(false);

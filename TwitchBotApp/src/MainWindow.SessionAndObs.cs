@@ -519,7 +519,7 @@ namespace TwitchBotApp
             if (!string.IsNullOrWhiteSpace(smartName))
             {
                 tempNames.Add(smartName);
-                tempNames.Add($"{smartName} (DalbeRio Placement Test)");
+                tempNames.Add(smartName + SmartShoutoutPlacementTestSuffix);
 
                 // Remove any audio-only input that shares this auto-generated prefix.
                 try
@@ -536,7 +536,7 @@ namespace TwitchBotApp
             if (!string.IsNullOrWhiteSpace(pickCardSourceName))
             {
                 tempNames.Add(pickCardSourceName);
-                tempNames.Add($"{pickCardSourceName} (DalbeRio Placement Test)");
+                tempNames.Add(pickCardSourceName + PickACardPlacementTestSuffix);
             }
             if (!string.IsNullOrWhiteSpace(_pickACardState.ActiveSourceName))
             {
@@ -549,7 +549,7 @@ namespace TwitchBotApp
             {
                 // Unlike SmartShoutouts, the bare video source name is not added here; it is
                 // removed below only when its kind is not browser_source.
-                tempNames.Add($"{videoSourceName} (DalbeRio Placement Test)");
+                tempNames.Add(videoSourceName + VideoPlacementTestSuffix);
                 // Remove any audio-only input that shares this auto-generated prefix.
                 try
                 {

@@ -202,19 +202,19 @@ namespace TwitchBotApp.Services
             // Second precision, e.g. "20240131_142500"; a folder left from a restore in the same
             // second is deleted and replaced.
             var timestamp = DateTimeOffset.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
-            var applicationDataDir = Path.Combine(parentDir, "DalbeRio.RestoreBackup." + timestamp);
+            var restoreBackupDir = Path.Combine(parentDir, "DalbeRio.RestoreBackup." + timestamp);
 
             try
             {
                 if (Directory.Exists(targetDataDir))
                 {
-                    if (Directory.Exists(applicationDataDir))
+                    if (Directory.Exists(restoreBackupDir))
                     {
-                        Directory.Delete(applicationDataDir, recursive: true);
+                        Directory.Delete(restoreBackupDir, recursive: true);
                     }
 
-                    Directory.Move(targetDataDir, applicationDataDir);
-                    rollbackDir = applicationDataDir;
+                    Directory.Move(targetDataDir, restoreBackupDir);
+                    rollbackDir = restoreBackupDir;
                 }
 
                 Directory.CreateDirectory(targetDataDir);

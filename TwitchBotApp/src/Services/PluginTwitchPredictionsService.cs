@@ -53,8 +53,8 @@ public sealed class PluginTwitchPredictionsService : ITwitchPredictionsService
 		{
 			// On failure, the response body is included in the exception so the caller sees the
 			// API's reason together with the status code.
-			var body2 = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-			throw new InvalidOperationException($"Twitch predictions failed ({(int)response.StatusCode}): {body2}");
+			var errorBody = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+			throw new InvalidOperationException($"Twitch predictions failed ({(int)response.StatusCode}): {errorBody}");
 		}
 	}
 
