@@ -221,29 +221,7 @@ public partial class MainWindow : Window
             sourceHeight = dimensions?.Height ?? 0;
         }
 
-        // Bounds are used only when a bounds type other than none is set and both bounds
-        // dimensions are positive; otherwise size is computed from source size times scale.
-        var boundsWidth = transform.BoundsWidth > 0 ? (int)Math.Round(transform.BoundsWidth) : 0;
-        var boundsHeight = transform.BoundsHeight > 0 ? (int)Math.Round(transform.BoundsHeight) : 0;
-        var boundsUsed = !string.Equals(
-                              transform.BoundsType,
-                              "OBS_BOUNDS_NONE",
-                              StringComparison.Ordinal) &&
-                         boundsWidth > 0 &&
-                         boundsHeight > 0;
-
-        // Example without bounds: a 1920x1080 source at scale 0.5 gives an effective size of
-        // 960x540. With bounds of 800x450, those bounds are the size instead.
-        var effectiveWidth = boundsUsed
-            ? boundsWidth
-            : sourceWidth > 0
-                ? (int)Math.Round(sourceWidth * scaleX)
-                : 0;
-        var effectiveHeight = boundsUsed
-            ? boundsHeight
-            : sourceHeight > 0
-                ? (int)Math.Round(sourceHeight * scaleY)
-                : 0;
+        var (effectiveWidth, effectiveHeight) = GetEffectivePlacementSize(transform, sourceWidth, sourceHeight, scaleX, scaleY);
 
         try
         {
@@ -523,25 +501,7 @@ public partial class MainWindow : Window
             sourceHeight = dimensions?.Height ?? 0;
         }
 
-        var boundsWidth = transform.BoundsWidth > 0 ? (int)Math.Round(transform.BoundsWidth) : 0;
-        var boundsHeight = transform.BoundsHeight > 0 ? (int)Math.Round(transform.BoundsHeight) : 0;
-        var boundsUsed = !string.Equals(
-                              transform.BoundsType,
-                              "OBS_BOUNDS_NONE",
-                              StringComparison.Ordinal) &&
-                         boundsWidth > 0 &&
-                         boundsHeight > 0;
-
-        var effectiveWidth = boundsUsed
-            ? boundsWidth
-            : sourceWidth > 0
-                ? (int)Math.Round(sourceWidth * scaleX)
-                : 0;
-        var effectiveHeight = boundsUsed
-            ? boundsHeight
-            : sourceHeight > 0
-                ? (int)Math.Round(sourceHeight * scaleY)
-                : 0;
+        var (effectiveWidth, effectiveHeight) = GetEffectivePlacementSize(transform, sourceWidth, sourceHeight, scaleX, scaleY);
 
         // The raw base size, scale and effective size are logged before normalization, so the
         // original OBS values can be compared with what gets saved.
@@ -853,18 +813,7 @@ public partial class MainWindow : Window
             sourceHeight = dimensions?.Height ?? 0;
         }
 
-        // Pick-a-card placement uses bounds when a bounds type other than none is set and both
-        // bounds dimensions are positive; otherwise it uses source size times scale.
-        var boundsWidth = transform.BoundsWidth > 0 ? (int)Math.Round(transform.BoundsWidth) : 0;
-        var boundsHeight = transform.BoundsHeight > 0 ? (int)Math.Round(transform.BoundsHeight) : 0;
-        var boundsUsed = !string.Equals(
-                              transform.BoundsType,
-                              "OBS_BOUNDS_NONE",
-                              StringComparison.Ordinal) &&
-                         boundsWidth > 0 &&
-                         boundsHeight > 0;
-        var effectiveWidth = boundsUsed ? boundsWidth : sourceWidth > 0 ? (int)Math.Round(sourceWidth * scaleX) : 0;
-        var effectiveHeight = boundsUsed ? boundsHeight : sourceHeight > 0 ? (int)Math.Round(sourceHeight * scaleY) : 0;
+        var (effectiveWidth, effectiveHeight) = GetEffectivePlacementSize(transform, sourceWidth, sourceHeight, scaleX, scaleY);
 
         if (effectiveWidth > 0 && effectiveHeight > 0)
         {
@@ -910,6 +859,41 @@ public partial class MainWindow : Window
             SceneItemIndex = sceneItemIndex,
             Transform = transform
         };
+    }
+
+    /// <summary>
+    /// Bounds are used only when a bounds type other than none is set and both bounds dimensions
+    /// are positive; otherwise size is computed from source size times scale. Example without
+    /// bounds: a 1920x1080 source at scale 0.5 gives an effective size of 960x540. With bounds of
+    /// 800x450, those bounds are the size instead.
+    /// </summary>
+    private static (int Width, int Height) GetEffectivePlacementSize(
+        Models.ObsSceneItemTransform transform,
+        int sourceWidth,
+        int sourceHeight,
+        double scaleX,
+        double scaleY)
+    {
+        var boundsWidth = transform.BoundsWidth > 0 ? (int)Math.Round(transform.BoundsWidth) : 0;
+        var boundsHeight = transform.BoundsHeight > 0 ? (int)Math.Round(transform.BoundsHeight) : 0;
+        var boundsUsed = !string.Equals(
+                              transform.BoundsType,
+                              "OBS_BOUNDS_NONE",
+                              StringComparison.Ordinal) &&
+                         boundsWidth > 0 &&
+                         boundsHeight > 0;
+
+        var effectiveWidth = boundsUsed
+            ? boundsWidth
+            : sourceWidth > 0
+                ? (int)Math.Round(sourceWidth * scaleX)
+                : 0;
+        var effectiveHeight = boundsUsed
+            ? boundsHeight
+            : sourceHeight > 0
+                ? (int)Math.Round(sourceHeight * scaleY)
+                : 0;
+        return (effectiveWidth, effectiveHeight);
     }
 
     private string EnsurePickACardPlacementTestFile()
