@@ -55,9 +55,10 @@ public sealed class ProfileStorageService
 
             return configuration;
         }
-        catch
+        catch (Exception ex) when (ex is not IOException)
         {
-            // A corrupt file is kept as a copy, then overwritten with defaults.
+            // A corrupt file is kept as a copy, then overwritten with defaults. A read error such as
+            // a lock is thrown instead, since the file itself may be intact.
             AppStoragePaths.KeepUnreadableCopy(_configPath);
             var defaults = CreateDefaultConfiguration();
             Save(defaults);
