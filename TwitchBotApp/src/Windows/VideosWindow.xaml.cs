@@ -384,19 +384,20 @@ namespace TwitchBotApp.Windows
 
             try
             {
-                // Queued files are deleted before Saved fires. If a delete throws, nothing is
-                // published and both sets keep their contents, so the next save tries again.
-                foreach (var fileName in _filesToDelete)
-                {
-                    _videoStorage.DeleteFromLibrary(fileName);
-                }
-
                 UpdatedVideos = Videos.Select(v => v.Clone()).ToArray();
                 UpdatedSettings = settings;
                 Saved?.Invoke(this, EventArgs.Empty);
                 // Once Saved has fired without throwing, the imports are part of the library, and
                 // Cleanup must no longer delete them.
                 _unsavedImportedFiles.Clear();
+                // Queued files are deleted only after Saved, so a failed save leaves the stored
+                // library with its files. If a delete throws, the queue keeps its contents and the
+                // next save tries again.
+                foreach (var fileName in _filesToDelete)
+                {
+                    _videoStorage.DeleteFromLibrary(fileName);
+                }
+
                 _filesToDelete.Clear();
                 return true;
             }
