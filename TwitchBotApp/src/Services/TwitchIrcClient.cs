@@ -93,9 +93,14 @@ public sealed class TwitchIrcClient : IAsyncDisposable
             }
             catch
             {
-                // Any read error, including the disposal done by DisconnectAsync, ends the loop
-                // without raising an event.
-                break;
+                // Any read error ends the loop; only the disposal done by DisconnectAsync, which
+                // cancels first, ends it without a message.
+                line = null;
+            }
+
+            if (line is null && !cancellationToken.IsCancellationRequested)
+            {
+                SystemMessage?.Invoke(this, "The chat connection was lost. Try reconnecting.");
             }
 
             if (line is null || !await ProcessLineAsync(line).ConfigureAwait(false))
